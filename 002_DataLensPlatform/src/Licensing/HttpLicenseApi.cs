@@ -21,7 +21,7 @@ public sealed class HttpLicenseApi : ILicenseApi
     { Timeout = TimeSpan.FromSeconds(20) };
 
     public async Task<(int Status, JsonObject Body)> PostAsync(
-        string path, IReadOnlyDictionary<string, string> fields, CancellationToken ct = default)
+        string path, Dictionary<string, string> fields, CancellationToken ct = default)
     {
         using var req = new HttpRequestMessage(HttpMethod.Post,
             "https://live.dodopayments.com/licenses/" + path)

@@ -188,7 +188,7 @@ public sealed class WindowsSecretStore : ISecretStore
 /// </summary>
 public sealed class WindowsMachineInfo : IMachineInfo
 {
-    public string ComputerName => Environment.MachineName;
+    public string MachineName => Environment.MachineName;
 
     public string MachineId { get; } = ReadMachineId();
 

@@ -1,5 +1,3 @@
-using DataLens.Core.Insights;
-
 namespace DataLens.Platform.Storage;
 
 /// <summary>

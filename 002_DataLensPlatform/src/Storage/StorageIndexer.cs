@@ -1,5 +1,3 @@
-using DataLens.Core.Domain;
-
 namespace DataLens.Platform.Storage;
 
 public enum CleanupKind { TrashContents, TrashPaths, EmptyRecycleBin, RevealOnly, Command }

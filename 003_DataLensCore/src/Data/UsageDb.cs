@@ -1,42 +1,4 @@
-using System.Text.Json.Serialization;
-
 namespace DataLens.Core.Data;
-
-[JsonConverter(typeof(JsonStringEnumConverter<Period>))]
-public enum Period { Day, Week, Month, Year, All }
-
-public static class PeriodExt
-{
-    /// <summary>
-    /// A null start means no lower bound. Month is a fixed 30 days and Year is 365 days.
-    /// </summary>
-    public static DateTime? Start(this Period p, DateTime now) => p switch
-    {
-        Period.Day => now.AddHours(-24),
-        Period.Week => now.AddDays(-7),
-        Period.Month => now.AddDays(-30),
-        Period.Year => now.AddDays(-365),
-        _ => null,
-    };
-}
-
-public enum Bucket { Hour, Day, Month }
-
-public sealed record NetworkSummary(string Name, double BytesIn, double BytesOut, DateTime First, DateTime Last)
-{
-    public double Total => BytesIn + BytesOut;
-}
-
-public sealed record AppUsage(string Name, double BytesIn, double BytesOut)
-{
-    public double Total => BytesIn + BytesOut;
-}
-
-public sealed record SeriesPoint(DateTime Date, double BytesIn, double BytesOut);
-
-public sealed record HeatCell(int Weekday, int Hour, double Value);
-
-public sealed record NetDay(DateTime Date, string Network, double BytesIn, double BytesOut);
 
 public sealed class UsageDb : IDisposable
 {
@@ -148,7 +110,7 @@ public sealed class UsageDb : IDisposable
           .Select(r => new NetworkSummary(r.Str("ssid"), r.Dbl("bi"), r.Dbl("bo"), TimeUtil.FromEpoch(r.Dbl("f")), TimeUtil.FromEpoch(r.Dbl("l"))))
           .ToList();
 
-    public (double bin, double bout) Totals(string? ssid, DateTime? from, DateTime? to = null)
+    public (double Down, double Up) Totals(string? ssid, DateTime? from, DateTime? to = null)
     {
         var (c, a) = SsidClause(ssid);
         var lo = from is null ? 0L : TimeUtil.ToEpoch(from.Value);
@@ -253,7 +215,7 @@ public sealed class UsageDb : IDisposable
         var now = _now();
         var from = period.Start(now) ?? now.AddDays(-90);
         // The window reaches back at least 28 days. A week therefore covers 28 days, All covers 90
-        // days and Year covers 365 days.
+        // days and Year covers the twelve calendar months from PeriodExt.Start.
         var since = from < now.AddDays(-28) ? from : now.AddDays(-28);
         var rows = Db.Query("SELECT hour, SUM(bin)+SUM(bout) AS t FROM totals WHERE hour >= ?" + c + " GROUP BY hour",
             Args([TimeUtil.ToEpoch(since)], a));

@@ -1,18 +1,6 @@
 namespace DataLens.Core.Licensing;
 
 /// <summary>
-/// Machine identity access abstraction.
-/// </summary>
-public interface IMachineInfo
-{
-    /// <summary>Local computer hostname.</summary>
-    string ComputerName { get; }
-
-    /// <summary>Device identifier string.</summary>
-    string MachineId { get; }
-}
-
-/// <summary>
 /// Secure secret storage access abstraction.
 /// </summary>
 public interface ISecretStore

@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 
 namespace DataLens.Core.Licensing;
 
-public enum LicenseKind { Trial, Licensed, Expired }
-
 public readonly record struct LicenseState(LicenseKind Kind, int DaysLeft = 0)
 {
     public static LicenseState Licensed => new(LicenseKind.Licensed);

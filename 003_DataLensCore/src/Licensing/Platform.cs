@@ -1,13 +1,6 @@
 namespace DataLens.Core.Licensing;
 
 /// <summary>Where the platform differences are: secrets, machine identity, the network API.</summary>
-public interface ISecretStore
-{
-    string? Get(string name);
-    bool Set(string name, string value);
-    void Remove(string name);
-}
-
 public interface IMachineInfo
 {
     /// <summary>

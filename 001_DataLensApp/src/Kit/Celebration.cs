@@ -13,27 +13,11 @@ public static class Celebration
 {
     static readonly Random Rnd = new();
 
-    /// <summary>
-    /// This replaces any existing RenderTransform and centres the origin so scale and rotation
-    /// pivot on the element's middle.
-    /// </summary>
-    static CompositeTransform Xf(UIElement e)
-    {
-        var t = new CompositeTransform();
-        e.RenderTransformOrigin = new Windows.Foundation.Point(.5, .5);
-        e.RenderTransform = t;
-        return t;
-    }
+    static CompositeTransform Xf(UIElement e) => Fx.Xf(e);
 
     static DoubleAnimation Anim(DependencyObject target, string prop, double from, double to,
                                 double ms, double beginMs = 0,
-                                EasingFunctionBase? ease = null)
-    {
-        var a = new DoubleAnimation { From = from, To = to, Duration = TimeSpan.FromMilliseconds(ms), BeginTime = TimeSpan.FromMilliseconds(beginMs), EasingFunction = ease };
-        Storyboard.SetTarget(a, target);
-        Storyboard.SetTargetProperty(a, prop);
-        return a;
-    }
+                                EasingFunctionBase? ease = null) => Fx.A(target, prop, from, to, ms, beginMs, ease);
 
     static void Reveal(Storyboard sb, UIElement e, double delayMs, double rise = 22)
     {

@@ -183,10 +183,10 @@ public static class Ui
     /// </summary>
     public static TextBlock Text(string s, double size = 13, bool bold = false,
         Brush? fg = null, bool semi = false, double opacity = 1,
-        TextWrapping wrap = TextWrapping.NoWrap) =>
+        TextWrapping wrap = TextWrapping.NoWrap, int maxLines = 0) =>
         new()
         {
-            Text = s, FontSize = size, FontFamily = T.Rounded,
+            Text = s, FontSize = size, FontFamily = T.Rounded, MaxLines = maxLines,
             Foreground = fg ?? T.W(bold || semi ? 0.95 : 0.9),
             TextWrapping = wrap,
             Opacity = opacity,
@@ -260,13 +260,13 @@ public static class Ui
     /// A tint produces a diagonal wash from 16% to 3% of the tint colour. Without a tint the
     /// background is a flat 4.5% white.
     /// </summary>
-    public static Border Card(UIElement content, double pad = 18, Color? tint = null) =>
+    public static Border Card(UIElement content, double pad = 18, Color? accent = null) =>
         new()
         {
             Child = content,
             Padding = new Thickness(pad),
             CornerRadius = new CornerRadius(22),
-            Background = tint is { } t ? T.Grad(T.Alpha(t, 0.16), T.Alpha(t, 0.03)) : T.W(0.045),
+            Background = accent is { } t ? T.Grad(T.Alpha(t, 0.16), T.Alpha(t, 0.03)) : T.W(0.045),
             BorderBrush = T.W(0.09),
             BorderThickness = new Thickness(1),
         };

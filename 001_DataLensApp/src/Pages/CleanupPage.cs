@@ -202,21 +202,21 @@ public sealed class CleanupPage : StoragePageBase
             actions.Children.Add(Ui.Glow("Show in Explorer", T.Cyan, () => Reveal(c.Paths[0])));
         switch (c.Kind)
         {
-            case CleanupKind.Recommendation:
-                // Recommendation items are expected to carry a Command. Nothing is run; the
+            case CleanupKind.Command:
+                // Command items are expected to carry a Command. Nothing is run; the
                 // command is only copied for the user.
                 actions.Children.Add(Ui.Glow("Copy command", T.Orange, () =>
                 { CopyText(c.Command!); st.Message = $"Copied “{c.Command}”. Paste it into a terminal."; st.Notify(); }));
                 break;
-            case CleanupKind.Trash:
+            case CleanupKind.EmptyRecycleBin:
                 actions.Children.Add(Ui.Glow("Empty Recycle Bin", T.Orange, () =>
                     Confirm("Empty the Recycle Bin?", $"This permanently deletes {Fmt.Size(c.Bytes)} and cannot be undone.",
                             "Empty", () => Run(c), false)));
                 break;
-            case CleanupKind.EmptyDirs:
-            case CleanupKind.Files:
+            case CleanupKind.TrashContents:
+            case CleanupKind.TrashPaths:
                 actions.Children.Add(Ui.Glow("Move to Recycle Bin", accent, () =>
-                    Confirm(c.Kind == CleanupKind.EmptyDirs ? $"Move the contents of “{c.Title}” to the Recycle Bin?"
+                    Confirm(c.Kind == CleanupKind.TrashContents ? $"Move the contents of “{c.Title}” to the Recycle Bin?"
                                                             : $"Move {c.Paths.Length} item(s) to the Recycle Bin?",
                             $"About {Fmt.Size(c.Bytes)}. You can restore them from the Recycle Bin until you empty it.",
                             "Move to Recycle Bin", () => Run(c), false)));

@@ -78,9 +78,9 @@ public sealed class HistoryPage : PageBase
         var dayTotal = dayRows.Sum(r => r.Total);
         var dayPick = new CalendarDatePicker { Date = _day };
         dayPick.DateChanged += (s, e) => { if (e.NewDate is { } d && d.Date != _day) { _day = d.Date; Rebuild(); } };
-        var back = Ui.Glow("", T.Cyan, () => { _day = _day.AddDays(-1); Rebuild(); }, iconGlyph: "\uE76B");
+        var back = Ui.Glow("", T.Cyan, () => { _day = _day.AddDays(-1); Rebuild(); }, glyph: "\uE76B");
         // Forward stops at today; back has no lower bound.
-        var fwd = Ui.Glow("", T.Cyan, () => { if (_day < DateTime.Now.Date) { _day = _day.AddDays(1); Rebuild(); } }, iconGlyph: "\uE76C");
+        var fwd = Ui.Glow("", T.Cyan, () => { if (_day < DateTime.Now.Date) { _day = _day.AddDays(1); Rebuild(); } }, glyph: "\uE76C");
         var heading = Ui.V(1, Ui.Text(_day.ToString("dddd, d MMMM yyyy"), 20, bold: true),
             Ui.Dim($"{dayTotal.Bytes()} used · {dayRows.Select(r => r.Ssid).Distinct().Count()} place(s)"));
         var nav = Ui.H(10, back, heading, fwd);

@@ -13,7 +13,7 @@ public sealed class NetworkUsagePage : PageBase
     /// These are static so the chosen period and network outlast each Rebuild.
     /// </summary>
     static Period _period = Period.Week;
-    static readonly Period[] Periods = { Period.Today, Period.Week, Period.Month, Period.Year, Period.All };
+    static readonly Period[] Periods = { Period.Day, Period.Week, Period.Month, Period.Year, Period.All };
     static string? _ssid;
 
     protected override void Render()
@@ -40,7 +40,7 @@ public sealed class NetworkUsagePage : PageBase
         // hour, with a floor of 1. With no recorded hour the gap is zero, so the divisor is 1.
         double daysWindow = _period switch
         {
-            Period.Today => 1, Period.Week => 7, Period.Month => 30, Period.Year => 365,
+            Period.Day => 1, Period.Week => 7, Period.Month => 30, Period.Year => 365,
             _ => Math.Max((now - (db.FirstHour(_ssid) ?? now)).TotalDays, 1)
         };
 
@@ -79,7 +79,7 @@ public sealed class NetworkUsagePage : PageBase
         // apps
         double max = apps.Count == 0 ? 1 : apps.Max(a => a.Total);
         // The donut shows ten apps, while the list below shows twelve.
-        var donut = Rings.Donut(apps.Take(10).Select((a, i) => (T.At(i), a.Total, a.Name)).ToList(), size: 190, stroke: 24,
+        var donut = Rings.Donut(apps.Take(10).Select((a, i) => (T.At(i), a.Total, a.Name)).ToList(), size: 190, thickness: 24,
             center: V(0, Dim("Apps"), Text(Fmt.Bytes(apps.Sum(a => a.Total)), size: 18, bold: true)));
         donut.VerticalAlignment = VerticalAlignment.Top;
 
@@ -123,7 +123,7 @@ public sealed class NetworkUsagePage : PageBase
         var insightsView = Card(V(12, new UIElement[] { Section("Insights", "\uE946") }.Concat(
             insights.Count == 0
                 ? new UIElement[] { Dim("Insights appear once there is some usage.", 12) }
-                : insights.Select(i => (UIElement)H(10, Icon(i.glyph, 14, i.color), Text(i.text, 12, wrap: TextWrapping.Wrap))).ToArray()).ToArray()));
+                : insights.Select(i => (UIElement)H(10, Icon(i.Icon, 14, i.Color), Text(i.Text, 12, wrap: TextWrapping.Wrap))).ToArray()).ToArray()));
 
         Root.Children.Add(Cols(16, new double[] { 2, 1 }, appsCard, V(16, budgetCard, insightsView)));
 

@@ -152,12 +152,12 @@ public sealed class SettingsPage : PageBase
         // Read the license when the tab is shown.
         var L = S.License;
         var s = L.State;
-        // Any kind other than Trial or Active shows "Trial ended". The plural follows DaysLeft: 1
+        // Any kind other than Trial or Licensed shows "Trial ended". The plural follows DaysLeft: 1
         // gives "1 day left" and 0 gives "0 days left".
         var badge = s.Kind switch
         {
             LicenseKind.Trial => Ui.Pill($"Trial · {s.DaysLeft} day{(s.DaysLeft == 1 ? "" : "s")} left", T.Orange, 11),
-            LicenseKind.Active => Ui.Pill("Activated", T.Green, 11),
+            LicenseKind.Licensed => Ui.Pill("Activated", T.Green, 11),
             _ => Ui.Pill("Trial ended", T.Red, 11),
         };
         // One error line serves both branches. It stays hidden until a license call fails and is
@@ -170,7 +170,7 @@ public sealed class SettingsPage : PageBase
         };
         ((G)stack[0]).ColumnDefinitions[1].Width = GridLength.Auto;
 
-        if (s.Kind == LicenseKind.Active)
+        if (s.Kind == LicenseKind.Licensed)
         {
             // NoWrap keeps the masked key on one line.
             stack.Add(Ui.Dim($"Thank you for supporting DataLens. Key {L.MaskedKey}", 12, TextWrapping.NoWrap));

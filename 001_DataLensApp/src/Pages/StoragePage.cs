@@ -107,9 +107,9 @@ public sealed class StoragePage : StoragePageBase
         // history + changes
         var history = S.Db.StorageHistory();
         var chart = new AreaChart(120);
-        // Each history point plots used minus other, so hidden and protected space does not move
-        // the line.
-        chart.Set(history.Select(h => (double)(h.Used - h.Other)).ToList(), [], v2 => Fmt.Size(v2));
+        // Each history point plots the space used on the Windows drive (total minus free) as that
+        // scan recorded it.
+        chart.Set(history.Select(h => (double)(h.total - h.free)).ToList(), [], v2 => Fmt.Size(v2));
 
         UIElement changes = st.Changes.Count == 0
             ? Dim("Run another scan later to see what grew or shrank.", 12, TextWrapping.Wrap)

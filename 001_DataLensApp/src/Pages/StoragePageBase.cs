@@ -1,7 +1,5 @@
 using DataLens.App.Kit;
 using DataLens.App.State;
-using DataLens.Core.Analysis;
-using DataLens.Core.Storage;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using G = Microsoft.UI.Xaml.Controls.Grid;

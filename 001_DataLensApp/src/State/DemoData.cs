@@ -84,7 +84,7 @@ public static class DemoData
         }
 
         // Same total and used figures as the C: entry in Letters, but written here in decimal GB.
-        db.RecordStorage(500 * GB, 142 * GB);
+        db.RecordStorage(500 * GB, 142 * GB, 0);
     }
 
     /// <summary>
@@ -137,7 +137,7 @@ public static class DemoData
         new("music", "Music", "music", Array.Empty<string>()) { Bytes = 12 * GB },
         new("pictures", "Photos & Pictures", "photo", Array.Empty<string>()) { Bytes = 27 * GB },
         new("dev", "Developer (packages, SDKs, tools)", "hammer", Array.Empty<string>()) { Bytes = 24 * GB },
-        new("caches", "Temp & caches", "clock", Array.Empty<string>(), Subtitle: "Rebuilt automatically by apps") { Bytes = 7 * GB },
+        new("caches", "Temp & caches", "clock", Array.Empty<string>(), Note: "Rebuilt automatically by apps") { Bytes = 7 * GB },
         new("appdata", "App data", "drive", Array.Empty<string>()) { Bytes = 22 * GB },
         new("windows", "Windows & system files", "wrench", Array.Empty<string>()) { Bytes = 38 * GB },
     };
@@ -149,19 +149,19 @@ public static class DemoData
     {
         new("docker", "Docker Desktop data", "Images, containers and volumes. " +
             "Prune from Docker rather than deleting the files.", "box",
-            new[] { @"C:\Users\demo\AppData\Local\Docker" }, 8_900L * 1_000_000, Risk.Careful,
+            new[] { @"C:\Users\demo\AppData\Local\Docker" }, 8_900L * 1_000_000, Risk.Caution,
             CleanupKind.Command, "docker system prune -a --volumes"),
         new("node", "node_modules folders (31)",
             "Project dependencies. `npm install` restores them whenever you reopen a project.", "code",
             new[] { @"C:\Users\demo\source\app\node_modules" }, 9_600L * 1_000_000, Risk.Safe,
-            CleanupKind.RecycleBin),
+            CleanupKind.TrashPaths),
         new("temp", "Temporary files", "Files apps leave in your Temp folder. Files that are in use are skipped.",
             "clock", new[] { @"C:\Users\demo\AppData\Local\Temp" }, 6_900L * 1_000_000, Risk.Safe,
-            CleanupKind.Delete),
+            CleanupKind.TrashContents),
         new("installers", "Installers & archives in Downloads", "14 .exe / .msi / .zip files. " +
             "Installers are usually not needed once the app is installed.", "box",
-            new[] { @"C:\Users\demo\Downloads\setup.exe" }, 4_700L * 1_000_000, Risk.Low,
-            CleanupKind.RecycleBin),
+            new[] { @"C:\Users\demo\Downloads\setup.exe" }, 4_700L * 1_000_000, Risk.Review,
+            CleanupKind.TrashPaths),
         new("nuget", "NuGet package cache", "Downloaded .NET packages. They are restored " +
             "when a project needs them.", "box",
             new[] { @"C:\Users\demo\.nuget\packages" }, 3_200L * 1_000_000, Risk.Safe,
@@ -289,7 +289,7 @@ public static class DemoData
     /// </summary>
     public static List<PhysicalDiskInfo> Disks() => new()
     {
-        new("Samsung SSD 980 PRO 1TB", "SSD", "NVMe", "Healthy", "OK", 1000L * 1_000_000_000)
+        new("Samsung SSD 980 PRO 1TB", "SSD", "NVMe", "Healthy", "OK", 1000L * 1_000_000_000, null, null, null, null, null, false)
         {
             // DeviceId values are distinct, 0 to 3. The USB disk leaves Smart unset.
             DeviceId = 0,
@@ -301,19 +301,19 @@ public static class DemoData
                 MediaErrors = 0, BytesRead = 182_000_000_000_000, BytesWritten = 78_900_000_000_000,
             },
         },
-        new("Crucial MX500 1TB", "SSD", "SATA", "Healthy", "OK", 1000L * 1_000_000_000)
+        new("Crucial MX500 1TB", "SSD", "SATA", "Healthy", "OK", 1000L * 1_000_000_000, null, null, null, null, null, false)
         {
             DeviceId = 1,
             Volumes = { new DriveVolume("E", 1000L * 1_000_000_000, 74L * 1_000_000_000) },
             Smart = new SmartData { Source = "ATA SMART", PercentUsed = 62, TemperatureC = 37, PowerOnHours = 21_460, PowerCycles = 1204, MediaErrors = 0, BytesWritten = 311_000_000_000_000 },
         },
-        new("WDC WD20EZRZ 2TB", "HDD", "SATA", "Warning", "OK", 2000L * 1_000_000_000)
+        new("WDC WD20EZRZ 2TB", "HDD", "SATA", "Warning", "OK", 2000L * 1_000_000_000, null, null, null, null, null, false)
         {
             DeviceId = 2,
             Volumes = { new DriveVolume("F", 800L * 1_000_000_000, 310L * 1_000_000_000), new DriveVolume("G", 800L * 1_000_000_000, 520L * 1_000_000_000), new DriveVolume("H", 400L * 1_000_000_000, 360L * 1_000_000_000) },
             Smart = new SmartData { Source = "ATA SMART", TemperatureC = 41, PowerOnHours = 38_900, PowerCycles = 2760, MediaErrors = 24 },
         },
-        new("Samsung PSSD T7 1TB", "SSD", "USB", "Healthy", "OK", 1000L * 1_000_000_000, Removable: true)
+        new("Samsung PSSD T7 1TB", "SSD", "USB", "Healthy", "OK", 1000L * 1_000_000_000, null, null, null, null, null, true)
         {
             DeviceId = 3,
             Volumes = { new DriveVolume("I", 1000L * 1_000_000_000, 880L * 1_000_000_000) },

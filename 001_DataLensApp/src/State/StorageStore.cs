@@ -22,7 +22,7 @@ public sealed class StorageStore
     public List<CleanupItem> Cleanup { get; private set; } = [];
     public List<BigFile> Big { get; set; } = [];
     public long OtherBytes { get; private set; }
-    public List<(string Category, long Delta)> Changes { get; private set; } = [];
+    public List<(string Name, long Bytes)> Changes { get; private set; } = [];
     public DateTime? ChangesSince { get; private set; }
 
     public List<InstalledApp> Apps { get; private set; } = [];
@@ -164,7 +164,7 @@ public sealed class StorageStore
     public long Reclaimable => Cleanup.Where(c => !c.Nested && c.Risk == Risk.Safe).Sum(c => c.Bytes);
 
     /// <summary>All risk levels, excluding items that can't be written.</summary>
-    public long ReclaimableAll => Cleanup.Where(c => !c.Nested && c.Kind != CleanupKind.Unwritable).Sum(c => c.Bytes);
+    public long ReclaimableAll => Cleanup.Where(c => !c.Nested && c.Kind != CleanupKind.RevealOnly).Sum(c => c.Bytes);
     public long RecycleBytes { get; private set; }
     public long RecycleItems { get; private set; }
     /// <summary>
@@ -278,7 +278,7 @@ public sealed class StorageStore
                 .Select(s => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), s))
                 .Concat(ScanDriveRoots).ToList();
             // Only files of at least 200 MB are returned, at most 120 of them.
-            Big = await Task.Run(() => Scanner.BigFiles(roots, minSize: 200_000_000, limit: 120, ct), ct);
+            Big = await Task.Run(() => Scanner.BigFiles(roots, minBytes: 200_000_000, take: 120, ct), ct);
             CleanupLoaded = true;
         }
         catch (OperationCanceledException) { }

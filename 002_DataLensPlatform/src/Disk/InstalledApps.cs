@@ -5,7 +5,7 @@ using DataLens.Platform.Storage;
 namespace DataLens.Platform.Disk;
 
 /// <summary>One installed app as listed in the uninstall registry.</summary>
-public sealed record InstalledApp(string? Name, string? Publisher, long Bytes, string? Location, string? Uninstall)
+public sealed record InstalledApp(string? Name, string? Publisher, long Bytes, string? Location, string? Uninstall = null)
 {
     /// <summary>Drive letter ("C:") the app lives on, from its location or uninstall command.</summary>
     public string? Drive

@@ -20,7 +20,7 @@ public static class RecycleBin
         public long i64NumItems;
     }
 
-    public static (long bytes, long items) Query()
+    public static (long Bytes, long Items) Query()
     {
         // cbSize must hold the marshalled size before the call.
         var i = new SHQUERYRBINFO { cbSize = Marshal.SizeOf<SHQUERYRBINFO>() };

@@ -9,7 +9,7 @@ public static class Fmt
     private static readonly string[] Units = { "B", "KB", "MB", "GB", "TB", "PB" };
 
     /// <summary>Decimal sizes (1000) — headlines, matches the rest of the app.</summary>
-    public static string Bytes(double v, int? decimals = null) => Scale(v, 1000, decimals);
+    public static string Bytes(this double v, int? decimals = null) => Scale(v, 1000, decimals);
 
     /// <summary>Binary sizes (1024) — file-manager style, e.g. per-process.</summary>
     public static string Size(double v, int? decimals = null) => Scale(v, 1024, decimals);

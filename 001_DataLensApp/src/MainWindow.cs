@@ -55,10 +55,10 @@ public sealed class MainWindow : Window
         nav.Children.Add(brand);
         foreach (var (id, title, glyph, _) in Tabs)
         {
-            var tab = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(12, 9, 12, 9), Child = Ui.H(12, Ui.Icon(glyph, 15), Ui.Text(title, 13, semi: true)) };
+            var tab = new Border { Background = T.W(0), CornerRadius = new CornerRadius(12), Padding = new Thickness(12, 9, 12, 9), Child = Ui.H(12, Ui.Icon(glyph, 15), Ui.Text(title, 13, semi: true)) };
             tab.Tapped += (_, _) => Navigate(id);
             tab.PointerEntered += (_, _) => { if (id != _current) tab.Background = T.W(0.05); };
-            tab.PointerExited += (_, _) => { if (id != _current) tab.Background = null; };
+            tab.PointerExited += (_, _) => { if (id != _current) tab.Background = T.W(0); };
             _tabs[id] = tab;
             nav.Children.Add(tab);
         }
@@ -88,7 +88,7 @@ public sealed class MainWindow : Window
     {
         _current = id;
         foreach (var (tab, border) in _tabs)
-            border.Background = tab == id ? T.B(T.Alpha(T.Blue, 0.35)) : null;
+            border.Background = tab == id ? T.B(T.Alpha(T.Blue, 0.35)) : T.W(0);
         _page = id switch
         {
             PageId.Overview => new OverviewPage(),

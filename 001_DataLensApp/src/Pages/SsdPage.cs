@@ -59,9 +59,13 @@ public sealed class SsdPage : PageBase
         Root.Children.Add(Card(hero, 20, c));
 
         if (d.DetailsNeedAdmin && !S.IsAdmin)
-            Root.Children.Add(Card(H(12, Icon(G.Key, 16, T.Orange),
+        {
+            var admin = Cols(12, [0, 1, 0], Icon(G.Key, 16, T.Orange),
                 Dim("Wear and temperature for this drive need administrator rights: only then can DataLens read the drive's own health log.", 12, TextWrapping.Wrap),
-                Glow("Run as administrator", T.Orange, () => S.RestartAsAdmin(), G.Key)), 14, T.Orange));
+                Glow("Run as administrator", T.Orange, () => S.RestartAsAdmin(), G.Key));
+            admin.ColumnDefinitions[0].Width = admin.ColumnDefinitions[2].Width = GridLength.Auto;
+            Root.Children.Add(Card(admin, 14, T.Orange));
+        }
 
         var s = d.Smart;
         var readings = V(10, Section("Readings", G.Info, d.Smart?.Source ?? "As reported by Windows"));

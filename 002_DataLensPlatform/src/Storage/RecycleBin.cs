@@ -15,7 +15,9 @@ public static class RecycleBin
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     private struct SHQUERYRBINFO
     {
-        public int cbSize;
+        // A DWORD, held pointer-wide: the shell packs this struct to one byte only on 32-bit,
+        // so the sizes sit at 4 and 12 there (20 bytes) and at 8 and 16 on 64-bit (24 bytes).
+        public nint cbSize;
         public long i64Size;
         public long i64NumItems;
     }

@@ -6,7 +6,7 @@ using DataLens.Core.Data;
 namespace DataLens.App;
 
 /// <summary>
-/// Tray icon and its speed readout. Raw Win32 against a message-only window:
+/// Tray icon and its speed readout. Raw Win32 against a hidden top-level window:
 /// a WinUI NotifyIcon package would cost more than this whole file, and the
 /// icon has to be added again after Explorer restarts (TaskbarCreated) either
 /// way. Runs on the UI thread.
@@ -40,8 +40,10 @@ public static class Tray
             var cls = new WNDCLASS { lpfnWndProc = _proc, hInstance = GetModuleHandleW(null),
                                      lpszClassName = "DataLensTrayWindow" };
             RegisterClassW(ref cls);
+            // Top-level and never shown, not message-only: only top-level windows receive the
+            // TaskbarCreated broadcast.
             _hwnd = CreateWindowExW(0, cls.lpszClassName, "DataLens tray", 0,
-                0, 0, 0, 0, HWND_MESSAGE, nint.Zero, cls.hInstance, nint.Zero);
+                0, 0, 0, 0, nint.Zero, nint.Zero, cls.hInstance, nint.Zero);
 
             // When the file is missing the handle stays zero, and the icon is added without an
             // image.
@@ -169,8 +171,6 @@ public static class Tray
     }
 
     // --- P/Invoke ----------------------------------------------------------
-
-    static readonly nint HWND_MESSAGE = new(-3);
 
     delegate nint WndProc(nint h, uint msg, nint w, nint l);
 

@@ -133,12 +133,13 @@ public sealed class CleanupPage : StoragePageBase
                         $"{Fmt.Size(f.Bytes)}. You can restore it from the Recycle Bin until you empty it.",
                         "Move to Recycle Bin", () =>
                         {
-                            st.Message = RecycleBin.Trash(f.Path, st.Safety)
+                            bool moved = RecycleBin.Trash(f.Path, st.Safety);
+                            st.Message = moved
                                 ? "Moved to the Recycle Bin."
                                 : "That file could not be moved (it may be in use, or outside your own folders).";
-                            // The file is dropped from the in-memory list without a rescan. A new
+                            // A moved file is dropped from the in-memory list without a rescan. A new
                             // list is assigned rather than the old one being changed.
-                            st.Big = st.Big.Where(x => x.Path != f.Path).ToList();
+                            if (moved) st.Big = st.Big.Where(x => x.Path != f.Path).ToList();
                             st.Notify();
                         }, false))
                     : Ui.Dim(st.Volumes.FirstOrDefault(v => v.Name.Equals(f.Drive, StringComparison.OrdinalIgnoreCase))?.Removable == true

@@ -99,10 +99,9 @@ public sealed class SettingsPage : PageBase
             RowOf("Start with Windows", "Keeps recording usage in the tray after you sign in.",
                 Tog(StartupTask.Enabled, on =>
                 {
-                    // The preference is saved before registering with Windows. An exception from
-                    // StartupTask.Set is swallowed, and the saved preference stays as chosen.
-                    p.LaunchAtLogin = on; p.Save();
-                    try { StartupTask.Set(on, Environment.ProcessPath); } catch { }
+                    // The preference is saved only after Windows has taken the change. An exception
+                    // from StartupTask.Set is swallowed, and the saved preference stays as it was.
+                    try { StartupTask.Set(on, Environment.ProcessPath); p.LaunchAtLogin = on; p.Save(); } catch { }
                 })),
             RowOf("Keep running in the tray when closed", "Closing the window keeps counting data. Quit from the tray icon.",
                 Tog(p.CloseToTray, on => { p.CloseToTray = on; p.Save(); })),

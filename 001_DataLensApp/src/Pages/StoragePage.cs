@@ -263,9 +263,10 @@ public sealed class StoragePage : StoragePageBase
         row.Padding = new Thickness(6); row.CornerRadius = new(12);
         row.PointerEntered += (_, _) => row.Background = T.W(0.05);
         row.PointerExited += (_, _) => row.Background = null;
-        // Rows only open when they have paths and the app is not in demo mode.
+        // Rows only open when they have paths and the app is not in demo mode. A tap does nothing
+        // when none of the paths exists any more.
         if (c.Paths.Length > 0 && !S.Demo)
-            row.Tapped += (_, _) => Explore(c.Paths.First(Directory.Exists), c.Name);
+            row.Tapped += (_, _) => { if (c.Paths.FirstOrDefault(Directory.Exists) is { } p) Explore(p, c.Name); };
         return row;
     }
 

@@ -34,7 +34,7 @@ public class StorageTests : IDisposable
     }
 
     [Fact]
-    public async Task The_cleanup_catalogue_lists_a_temp_folder_only_once_it_holds_over_5_MB()
+    public async Task The_cleanup_catalogue_lists_a_temp_folder_only_once_it_holds_over_5_MB_and_ends_as_cancelled()
     {
         Put("temp/old.log", 4_000_000);
         var cache = Put("temp/cache/x.bin", 2_000_000);
@@ -48,6 +48,21 @@ public class StorageTests : IDisposable
             Assert.Equal(("temp", 6_000_000L, Risk.Safe, CleanupKind.TrashContents), (item.Id, item.Bytes, item.Risk, item.Kind));
             File.Delete(cache);
             Assert.Empty(await CleanupCatalogue.BuildAsync());
+
+            // Cancelled while node_modules folders are sized, it ends as cancelled, not as a fault.
+            // With the temp folder emptied, only that sizing moves FilesSeen.
+            File.Delete(Path.Combine(_root, "temp/old.log"));
+            Directory.Delete(Path.GetDirectoryName(cache)!);
+            for (int i = 0; i < 100; i++)
+                for (int j = 0; j < 30; j++) Directory.CreateDirectory(Path.Combine(_root, $"home/p{i}/node_modules/m{j}"));
+            using var cts = new CancellationTokenSource();
+            long seen = Scanner.FilesSeen;
+            var watch = Task.Factory.StartNew(() => { while (Scanner.FilesSeen == seen && !cts.IsCancellationRequested) { } cts.Cancel(); },
+                TaskCreationOptions.LongRunning);
+            var ex = await Record.ExceptionAsync(() => CleanupCatalogue.BuildAsync(null, cts.Token));
+            cts.Cancel();
+            await watch;
+            Assert.IsAssignableFrom<OperationCanceledException>(ex);
         }
         finally
         {

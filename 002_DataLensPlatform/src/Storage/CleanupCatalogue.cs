@@ -130,7 +130,7 @@ public static class CleanupCatalogue
         {
             // Only the 200 largest folders are kept, so the total and count cover those 200 alone.
             var sized = await Task.Run(() => nm.AsParallel().WithDegreeOfParallelism(2)
-            .Select(p => { using var _ = Background.Enter(); return (p, Scanner.FolderSize(p, ct)); }).OrderByDescending(x => x.Item2).Take(200).ToList(), ct);
+            .WithCancellation(ct).Select(p => { using var _ = Background.Enter(); return (p, Scanner.FolderSize(p, ct)); }).OrderByDescending(x => x.Item2).Take(200).ToList(), ct);
             long nmTotal = sized.Sum(x => x.Item2);
             // node_modules folders are reported only when those 200 come to more than 50 MB.
             if (nmTotal > 50_000_000)

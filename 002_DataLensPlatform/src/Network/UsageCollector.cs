@@ -24,6 +24,9 @@ public sealed class UsageCollector(UsageDb db)
     public const int RereadHours = 6;
 
     private readonly AppNamer _namer = new();
+    /// <summary>The watermark this sync saves: held back to within RereadHours of the first hour
+    /// whose total could not be read, so the next sync reads that hour again.</summary>
+    private long _mark;
 
     /// <summary>
     /// The argument is the Unix seconds of an hour start, not an hour count.
@@ -57,8 +60,9 @@ public sealed class UsageCollector(UsageDb db)
     }
 
     /// <summary>Interface totals over a window. All-zero means “no meter data”,
-    /// not “no traffic” — this is what tells a fresh machine to back-fill.</summary>
-    private static async Task<(ulong Rx, ulong Tx)> Total(ConnectionProfile p, long from, long to)
+    /// not “no traffic” — this is what tells a fresh machine to back-fill. Null means the
+    /// meter could not be read.</summary>
+    private static async Task<(ulong Rx, ulong Tx)?> Total(ConnectionProfile p, long from, long to)
     {
         try
         {
@@ -73,7 +77,7 @@ public sealed class UsageCollector(UsageDb db)
         }
         catch
         {
-            return (0, 0); // unreadable right now; retried next round
+            return null; // unreadable right now; retried next round
         }
     }
 
@@ -95,7 +99,8 @@ public sealed class UsageCollector(UsageDb db)
     }
 
     /// <summary>Pull every readable hour since the last sync, re-reading the
-    /// trailing hours, and move the watermark to the current hour.</summary>
+    /// trailing hours, and move the watermark to the current hour, or only as far as lets the
+    /// next sync read again an hour that could not be read.</summary>
     public async Task<int> SyncAsync(IProgress<double>? progress = null, CancellationToken ct = default)
     {
         long nowHour = TimeUtil.HourFloor(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
@@ -104,6 +109,7 @@ public sealed class UsageCollector(UsageDb db)
         // A missing or unparsable watermark means a full 60-day back-fill. Otherwise the read
         // restarts six hours (21,600 s) before the watermark, never earlier than the 60-day floor.
         long from = last == 0 ? earliest : Math.Max(earliest, last - RereadHours * 3600L);
+        _mark = nowHour;
 
         var groups = Groups();
         int written = 0;
@@ -126,8 +132,9 @@ public sealed class UsageCollector(UsageDb db)
                 {
                     foreach (var p in profs)
                     {
-                        var (rx, tx) = await Total(p.Profile, dayStart, dayEnd);
-                        if (rx + tx > 0)
+                        // A probe that can't be read counts as a day with bytes, so its hours are
+                        // read, and held for the next sync if they fail too.
+                        if (await Total(p.Profile, dayStart, dayEnd) is not { } t || t.Rx + t.Tx > 0)
                         {
                             any = true;
                             break;
@@ -146,7 +153,7 @@ public sealed class UsageCollector(UsageDb db)
 
         // The watermark is set only after the loop completes. A cancellation throws first, so the
         // next run starts from the old watermark.
-        db.SetMeta("lastSyncHour", nowHour.ToString());
+        db.SetMeta("lastSyncHour", _mark.ToString());
         progress?.Report(1);
         return written;
     }
@@ -159,9 +166,11 @@ public sealed class UsageCollector(UsageDb db)
         {
             try
             {
-                // Total turns its own failures into zeros, so the catch below only covers the
-                // per-app read and naming.
-                var (ifRx, ifTx) = await Total(p.Profile, h, h + 3600);
+                // Total turns its own failures into null, so the catch below only covers the
+                // per-app read and naming. An hour whose total can't be read leaves any stored row
+                // as it was.
+                if (await Total(p.Profile, h, h + 3600) is not { } t) { _mark = Math.Min(_mark, h + RereadHours * 3600L); return 0; }
+                var (ifRx, ifTx) = t;
                 of += (long)ifRx; out_ += (long)ifTx;
                 // Per-app rows are fetched only for profiles with bytes in this hour.
                 if (ifRx + ifTx == 0) continue;

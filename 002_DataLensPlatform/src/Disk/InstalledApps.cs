@@ -52,28 +52,34 @@ public static class InstalledApps
 
                 foreach (var name in root.GetSubKeyNames())
                 {
-                    using var k = root.OpenSubKey(name);
-                    if (k == null) continue;
+                    // A key that cannot be opened or read is skipped, and the rest of the hive is
+                    // still listed.
+                    try
+                    {
+                        using var k = root.OpenSubKey(name);
+                        if (k == null) continue;
 
-                    var displayName = k.GetValue("DisplayName") as string;
-                    if (string.IsNullOrWhiteSpace(displayName)) continue;
-                    if (k.GetValue("SystemComponent") is int sc && sc == 1) continue;
-                    if (k.GetValue("ParentKeyName") != null) continue; // component, not the app
+                        var displayName = k.GetValue("DisplayName") as string;
+                        if (string.IsNullOrWhiteSpace(displayName)) continue;
+                        if (k.GetValue("SystemComponent") is int sc && sc == 1) continue;
+                        if (k.GetValue("ParentKeyName") != null) continue; // component, not the app
 
-                    // EstimatedSize is in KB. 1024L keeps the math in long, so 2048 becomes
-                    // 2,097,152 bytes without int overflow.
-                    long bytes = k.GetValue("EstimatedSize") is int kb ? kb * 1024L : 0;
-                    string? loc = (k.GetValue("InstallLocation") as string)?.Trim('"', ' ');
-                    // The folder is measured only when there is no estimate.
-                    if (bytes == 0 && !string.IsNullOrEmpty(loc) && Directory.Exists(loc))
-                        bytes = Scanner.FolderSize(loc);
+                        // EstimatedSize is in KB. 1024L keeps the math in long, so 2048 becomes
+                        // 2,097,152 bytes without int overflow.
+                        long bytes = k.GetValue("EstimatedSize") is int kb ? kb * 1024L : 0;
+                        string? loc = (k.GetValue("InstallLocation") as string)?.Trim('"', ' ');
+                        // The folder is measured only when there is no estimate.
+                        if (bytes == 0 && !string.IsNullOrEmpty(loc) && Directory.Exists(loc))
+                            bytes = Scanner.FolderSize(loc);
 
-                    // For duplicates the larger size wins. Ties keep the first seen, starting with
-                    // the 64-bit view.
-                    if (!found.ContainsKey(displayName) || found[displayName].Bytes < bytes)
-                        found[displayName] = new InstalledApp(displayName,
-                            k.GetValue("Publisher") as string, bytes, loc,
-                            k.GetValue("UninstallString") as string);
+                        // For duplicates the larger size wins. Ties keep the first seen, starting with
+                        // the 64-bit view.
+                        if (!found.ContainsKey(displayName) || found[displayName].Bytes < bytes)
+                            found[displayName] = new InstalledApp(displayName,
+                                k.GetValue("Publisher") as string, bytes, loc,
+                                k.GetValue("UninstallString") as string);
+                    }
+                    catch { }
                 }
             }
             catch { }

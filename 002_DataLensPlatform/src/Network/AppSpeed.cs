@@ -49,6 +49,10 @@ public sealed class AppSpeedMonitor : IDisposable
             _session = new TraceEventSession(SessionName) { StopOnDispose = true };
             _session.EnableProvider(Provider);
             _session.Source.Dynamic.All += OnEvent;
+            // Set before the worker starts, so a worker that ends at once leaves Running false and
+            // its Error in place.
+            Running = true;
+            Error = null;
             _worker = Task.Run(() =>
             {
                 // Process blocks until the session stops; an exception lands in Error.
@@ -56,8 +60,6 @@ public sealed class AppSpeedMonitor : IDisposable
                 catch (Exception ex) { Error = ex.Message; }
                 Running = false;
             });
-            Running = true;
-            Error = null;
             return true;
         }
         catch (Exception ex) { Error = ex.Message; Running = false; return false; }

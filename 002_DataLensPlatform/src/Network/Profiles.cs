@@ -69,7 +69,7 @@ public static class Profiles
             var p = NetworkInformation.GetInternetConnectionProfile();
             // No internet profile reads Offline; a profile with neither SSID nor name reads
             // Network, as does any failure.
-            return p == null ? "Offline" : (Ssid(p) ?? p.ProfileName ?? "Network");
+            return p == null ? "Offline" : (Ssid(p) ?? (string.IsNullOrWhiteSpace(p.ProfileName) ? "Network" : p.ProfileName));
         }
         catch { return "Network"; }
     }

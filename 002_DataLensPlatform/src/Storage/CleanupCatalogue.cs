@@ -169,7 +169,8 @@ public static class CleanupCatalogue
                     // A node_modules folder is recorded and not entered, so nested node_modules
                     // are covered by their outer one.
                     if (d.Name == "node_modules") found.Add(d.FullName);
-                    else if (!skip.Any(s => d.Name.Equals(s, StringComparison.OrdinalIgnoreCase)))
+                    // Matched on the path's end, so the two-level OneDrive\Apps entry matches too.
+                    else if (!skip.Any(s => d.FullName.EndsWith(Path.DirectorySeparatorChar + s, StringComparison.OrdinalIgnoreCase)))
                         Walk(d.FullName, depth + 1);
                 }
             }
@@ -188,7 +189,7 @@ public static class CleanupCatalogue
         {
             case CleanupKind.RevealOnly:
                 // Nothing is deleted for this kind. Explorer opens with the first path selected.
-                if (item.Paths.Length > 0) Process.Start("explorer.exe", "/select,\"" + item.Paths[0] + "\"");
+                if (item.Paths.Length > 0) Process.Start("explorer.exe", "/select,\"" + item.Paths[0] + "\"")?.Dispose();
                 return "Opened in File Explorer.";
 
             case CleanupKind.Command:

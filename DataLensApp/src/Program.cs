@@ -1,7 +1,6 @@
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using System.Runtime.InteropServices;
-using DataLens.App;
 using DataLens.App.State;
 using WinRT;
 

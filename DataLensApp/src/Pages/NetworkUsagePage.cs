@@ -2,7 +2,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using DataLens.App.Kit;
 using DataLens.Core.Data;
-using T = DataLens.App.Kit.T;
 using static DataLens.App.Kit.Ui;
 
 namespace DataLens.App.Pages;

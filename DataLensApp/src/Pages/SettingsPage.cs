@@ -6,8 +6,6 @@ using DataLens.Platform.Disk;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.Storage;
-using G = Microsoft.UI.Xaml.Controls.Grid;
-using V = Microsoft.UI.Xaml.UIElement;
 
 namespace DataLens.App.Pages;
 
@@ -86,7 +84,7 @@ public sealed class SettingsPage : PageBase
         }
         // ctl must be a FrameworkElement or the cast throws. It is centred vertically against the
         // two-line text.
-        V RowOf(string title, string detail, V ctl)
+        UIElement RowOf(string title, string detail, UIElement ctl)
         {
             var g = Ui.Cols(12, new double[] { 1, 0 }, Ui.V(1, Ui.Text(title, 13, bold: true), Ui.Dim(detail, 11)), ctl);
             g.ColumnDefinitions[1].Width = GridLength.Auto;
@@ -163,11 +161,11 @@ public sealed class SettingsPage : PageBase
         // added below the buttons.
         var msg = new TextBlock { Foreground = T.B(T.Red), FontSize = 12, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
         // The header row is a Grid from Ui.Cols, and its badge column is set to Auto just after.
-        var stack = new System.Collections.Generic.List<V>
+        var stack = new System.Collections.Generic.List<UIElement>
         {
             Ui.Cols(10, new double[] { 1, 0 }, Ui.Section("License", "\uE192"), badge),
         };
-        ((G)stack[0]).ColumnDefinitions[1].Width = GridLength.Auto;
+        ((Grid)stack[0]).ColumnDefinitions[1].Width = GridLength.Auto;
 
         if (s.Kind == LicenseKind.Licensed)
         {

@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Input;
 using System.IO;
 using Windows.UI;
 using static DataLens.App.Kit.Ui;
-using static DataLens.App.Pages.PageBase;
 
 namespace DataLens.App.Pages;
 

@@ -2,8 +2,6 @@ using DataLens.App.Kit;
 using DataLens.App.State;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using G = Microsoft.UI.Xaml.Controls.Grid;
-using V = Microsoft.UI.Xaml.UIElement;
 
 namespace DataLens.App.Pages;
 

@@ -110,7 +110,7 @@ public static class Celebration
         // The disc and glyph are added after the rings and dots so they draw on top of them.
         var disc = new Ellipse { Width = 124, Height = 124, Fill = T.Grad(T.Green, T.Cyan) };
         var dct = Xf(disc); pop.Children.Add(disc);
-        var glyph = Ui.Icon("\uE73E", 60, Colors.White);
+        var glyph = Ui.Icon(G.Check, 60, Colors.White);
         glyph.HorizontalAlignment = HorizontalAlignment.Center; glyph.VerticalAlignment = VerticalAlignment.Center;
         var gyt = Xf(glyph); pop.Children.Add(glyph);
         // This single BackEase is shared by all four badge scale animations to give the overshoot
@@ -135,7 +135,7 @@ public static class Celebration
             var b = Ui.Pill(chip, T.Green); b.HorizontalAlignment = HorizontalAlignment.Center;
             Reveal(sb, b, 1250, 14); col.Children.Add(b);
         }
-        var ok = Ui.Glow("Start using DataLens", T.Cyan, dismiss, "\uE73E");
+        var ok = Ui.Glow("Start using DataLens", T.Cyan, dismiss, G.Check);
         ok.HorizontalAlignment = HorizontalAlignment.Center;
         ok.Margin = new Thickness(0, 10, 0, 0);
         ok.Padding = new Thickness(22, 10, 22, 10);

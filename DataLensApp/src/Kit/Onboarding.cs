@@ -72,7 +72,7 @@ public sealed class Onboarding : Grid
         Grid.SetRow(_stage, 1);
         root.Children.Add(_stage);
 
-        _back = Ui.Glow("Back", T.Slate, () => Go(_step - 1, -1), "\uE76B");
+        _back = Ui.Glow("Back", T.Slate, () => Go(_step - 1, -1), G.Left);
         _back.Opacity = 0;
         _back.IsHitTestVisible = false;
 
@@ -123,7 +123,7 @@ public sealed class Onboarding : Grid
         var grad = T.Grad(T.Cyan, T.Blue);
         var b = new Button
         {
-            Content = Ui.H(8, label, Ui.Icon("\uE76C", 13, Colors.White)),
+            Content = Ui.H(8, label, Ui.Icon(G.Right, 13, Colors.White)),
             Padding = new Thickness(26, 11, 22, 11),
             CornerRadius = new CornerRadius(24),
             Background = grad,
@@ -453,7 +453,7 @@ public sealed class Onboarding : Grid
         var tag = Ui.H(8, title, state);
         ((FrameworkElement)tag.Children[0]).VerticalAlignment = VerticalAlignment.Center;
 
-        var reads = Ui.H(6, Ui.Icon("\uE73E", 10, T.Green), new TextBlock { Text = f.Reads, FontSize = 11, Foreground = T.W(0.5), TextWrapping = TextWrapping.Wrap, MaxWidth = 430 });
+        var reads = Ui.H(6, Ui.Icon(G.Check, 10, T.Green), new TextBlock { Text = f.Reads, FontSize = 11, Foreground = T.W(0.5), TextWrapping = TextWrapping.Wrap, MaxWidth = 430 });
         ((FrameworkElement)reads.Children[0]).VerticalAlignment = VerticalAlignment.Top;
         ((FrameworkElement)reads.Children[0]).Margin = new Thickness(0, 2, 0, 0);
 
@@ -556,12 +556,12 @@ public sealed class Onboarding : Grid
 
         var rows = new List<UIElement>
         {
-            Row("\uE192", T.Cyan, "Start with Windows", "DataLens waits quietly in the tray after you sign in, so your usage keeps being recorded.", _startWithWindows, v => _startWithWindows = v),
-            Row("\uE121", T.Blue, "Keep running in the tray when closed", "Closing the window keeps counting your data. Quit from the tray icon.", _p.CloseToTray, v => _p.CloseToTray = v),
+            Row(G.Key, T.Cyan, "Start with Windows", "DataLens waits quietly in the tray after you sign in, so your usage keeps being recorded.", _startWithWindows, v => _startWithWindows = v),
+            Row(G.Clock, T.Blue, "Keep running in the tray when closed", "Closing the window keeps counting your data. Quit from the tray icon.", _p.CloseToTray, v => _p.CloseToTray = v),
         };
         // The row appears only if network use is still on. Its value is read from prefs, which the
         // previous step writes on each toggle.
-        if (_p.UseNetwork) rows.Add(Row("\uE9D9", T.Green, "Show live speed in the tray tooltip", "Hover the tray icon to see your current speed.", _p.SpeedInTray, v => _p.SpeedInTray = v));
+        if (_p.UseNetwork) rows.Add(Row(G.Live, T.Green, "Show live speed in the tray tooltip", "Hover the tray icon to see your current speed.", _p.SpeedInTray, v => _p.SpeedInTray = v));
 
         foreach (var r in rows) { items.Add(r); s.Children.Add(r); }
         return (s, items);
@@ -604,7 +604,7 @@ public sealed class Onboarding : Grid
         var d = Fx.Xf(disc);
         badge.Children.Add(disc);
 
-        var tick = Ui.Icon("\uE73E", 46, Colors.White);
+        var tick = Ui.Icon(G.Check, 46, Colors.White);
         tick.HorizontalAlignment = HorizontalAlignment.Center;
         tick.VerticalAlignment = VerticalAlignment.Center;
         var tx = Fx.Xf(tick);
@@ -639,7 +639,7 @@ public sealed class Onboarding : Grid
             bool on = Features.Get(_p, f.Key);
             any |= on;
             summary.Children.Add(Ui.H(12,
-                Ui.Icon(on ? "\uE73E" : "\uE711", 15, on ? T.Green : T.Slate),
+                Ui.Icon(on ? G.Check : G.Cancel, 15, on ? T.Green : T.Slate),
                 Ui.Text(f.Title, 15, on, on ? null : T.W(0.45)),
                 Ui.Dim(on ? "on" : "off", 12)));
             ((FrameworkElement)((StackPanel)summary.Children[^1]).Children[1]).VerticalAlignment = VerticalAlignment.Center;

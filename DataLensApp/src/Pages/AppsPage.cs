@@ -31,14 +31,14 @@ public sealed class AppsPage : StoragePageBase
         // second one.
         if (!st.AppsLoaded && !st.AppsLoading) st.LoadAppsAsync();
 
-        var btn = Glow(st.AppsLoading ? "Reading…" : "Refresh", T.Cyan, () => { if (!st.AppsLoading) st.LoadAppsAsync(); }, "\uE72C");
-        Root.Children.Add(PageHeader("Apps & Space", st.Volumes.Count > 1 ? "What installed apps take, on every drive" : "What installed apps take on your drive", "\uE71D", btn));
+        var btn = Glow(st.AppsLoading ? "Reading…" : "Refresh", T.Cyan, () => { if (!st.AppsLoading) st.LoadAppsAsync(); }, G.Refresh);
+        Root.Children.Add(PageHeader("Apps & Space", st.Volumes.Count > 1 ? "What installed apps take, on every drive" : "What installed apps take on your drive", G.Apps, btn));
 
         if (!st.AppsLoaded)
         {
             Root.Children.Add(LoadingCard.Make(
                 "Reading your installed apps",
-                "\uE71D",
+                G.Apps,
                 "Windows keeps a list of installed apps, but many entries have no size, so DataLens measures their folders itself. It works quietly in the background.",
                 new[]
                 {
@@ -56,7 +56,7 @@ public sealed class AppsPage : StoragePageBase
         // rebuild the page.
         box.TextChanged += (_, _) => _q = box.Text;
         box.KeyDown += (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter) Rebuild(); };
-        Root.Children.Add(H(10, box, Glow("Search", T.Cyan, Rebuild, "\uE721"), Dim("Sizes come from each app's install entry and are often incomplete.", 11)));
+        Root.Children.Add(H(10, box, Glow("Search", T.Cyan, Rebuild, G.Search), Dim("Sizes come from each app's install entry and are often incomplete.", 11)));
 
         var apps = st.Apps.Where(a => _q.Length == 0 || a.Name.Contains(_q, StringComparison.OrdinalIgnoreCase)).ToList();
 
@@ -89,8 +89,8 @@ public sealed class AppsPage : StoragePageBase
         long known = list.Sum(a => a.Bytes);
 
         Root.Children.Add(Row(14,
-            StatTile.Make("Apps found", list.Count.ToString("N0"), "\uE71D", T.Cyan, _drive == "" ? "from Windows' install list" : "on " + _drive),
-            StatTile.Make("Known size", Fmt.Size(known), "\uEDA2", T.Slate, "estimate")));
+            StatTile.Make("Apps found", list.Count.ToString("N0"), G.Apps, T.Cyan, _drive == "" ? "from Windows' install list" : "on " + _drive),
+            StatTile.Make("Known size", Fmt.Size(known), G.Storage, T.Slate, "estimate")));
 
         // Only the first 150 rows are drawn, but the tiles above count the whole list.
         var rows = list.Take(150).Select((a, i) =>

@@ -30,14 +30,14 @@ public sealed class CleanupPage : StoragePageBase
         if (!st.CleanupLoaded && !st.CleanupLoading) st.LoadCleanupAsync();
 
         Root.Children.Add(Ui.PageHeader("Free Up Space",
-            "Ranked by how much you get back. Nothing is deleted without asking.", "\uE945",
-            Ui.Glow(st.CleanupLoading ? "Searching…" : "Search again", T.Cyan, () => { if (!st.CleanupLoading) st.LoadCleanupAsync(); }, "\uE72C")));
+            "Ranked by how much you get back. Nothing is deleted without asking.", G.Cleanup,
+            Ui.Glow(st.CleanupLoading ? "Searching…" : "Search again", T.Cyan, () => { if (!st.CleanupLoading) st.LoadCleanupAsync(); }, G.Refresh)));
 
         if (!st.CleanupLoaded)
         {
             // Volumes.Count is already known by now, even while scanning in parallel, so the
             // multi-drive wording is correct; the count underneath is live.
-            Root.Children.Add(LoadingCard.Make("Looking for space you can free", "\uE945",
+            Root.Children.Add(LoadingCard.Make("Looking for space you can free", G.Cleanup,
                 "DataLens checks caches, temporary files and developer leftovers, then looks for large files. "
                 + "On a PC with several big drives this can take a few minutes. It works quietly in the background "
                 + "and nothing is changed or deleted.",
@@ -54,7 +54,7 @@ public sealed class CleanupPage : StoragePageBase
         double rec = st.Reclaimable;
         var hero = Ui.H(24,
             Rings.Progress(st.ReclaimableAll > 0 ? rec / st.ReclaimableAll : 0, T.Green, T.Cyan, 120, 14,
-                Ui.Icon("\uE945", 30, T.Green)),
+                Ui.Icon(G.Cleanup, 30, T.Green)),
             Ui.V(4,
                 Ui.Dim("You can safely reclaim", 13, TextWrapping.NoWrap),
                 Ui.Text(Fmt.Size(rec), 44, true, T.B(T.Cyan)),
@@ -151,7 +151,7 @@ public sealed class CleanupPage : StoragePageBase
 
         var childrenList = new List<UIElement>
         {
-            Ui.Section("Largest files", "\uE8A5",
+            Ui.Section("Largest files", G.Doc,
                 $"Files over 200 MB in {(st.Volumes.Count > 1 ? "your own folders on the Windows drive and everything on your other drives" : "your Documents, Desktop, Downloads, Videos, Music and Pictures")}",
                 null)
         };
@@ -161,7 +161,7 @@ public sealed class CleanupPage : StoragePageBase
             // Empty is true both at the very start (nothing has been found yet) and until the
             // scanner has turned over its first folder. Only at the start should this read as
             // "you have no large files" — and by then it usually isn't true.
-            Root.Children.Add(LoadingCard.Make("Looking for large files on every drive", "\uE8A5",
+            Root.Children.Add(LoadingCard.Make("Looking for large files on every drive", G.Doc,
                 "DataLens has to open every folder on every drive to find big files, because Windows keeps no "
                 + "ready-made list. A large drive with millions of files can take a few minutes. Nothing is changed.",
                 st.Volumes.Count > 1

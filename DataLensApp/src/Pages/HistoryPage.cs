@@ -46,7 +46,7 @@ public sealed class HistoryPage : PageBase
         var filter = Ui.Cols(12, [1, 0], Ui.Segmented(Ranges, _range, PickRange), Ui.H(8, Ui.Dim("From", 12),
             from, Ui.Dim("to", 12), to));
         filter.ColumnDefinitions[1].Width = GridLength.Auto;
-        Root.Children.Add(Ui.PageHeader("History", "Pick any date to see where you were and what you used", "\uE787"));
+        Root.Children.Add(Ui.PageHeader("History", "Pick any date to see where you were and what you used", G.History));
         Root.Children.Add(filter);
 
         // ---- Usage by day, bars stacked by network, click a bar for that day ----
@@ -69,7 +69,7 @@ public sealed class HistoryPage : PageBase
         // The legend lists at most 8 networks, though the chart still colours all of them.
         foreach (var id in rows.Select(r => r.Ssid).Distinct().Take(8))
             legend.Children.Add(Ui.H(6, Ui.Icon("\uE91F", 8, Col(id)), Ui.Dim(id, 11)));
-        Root.Children.Add(Ui.Card(Ui.V(10, Ui.Section("Usage by day and network", "\uE9D2",
+        Root.Children.Add(Ui.Card(Ui.V(10, Ui.Section("Usage by day and network", G.Sum,
             $"{_from:d MMM yyyy} – {_to:d MMM yyyy} · {total.Bytes()} total · click a bar to open that day"),
             legend, chart)));
 
@@ -78,9 +78,9 @@ public sealed class HistoryPage : PageBase
         var dayTotal = dayRows.Sum(r => r.Total);
         var dayPick = new CalendarDatePicker { Date = _day };
         dayPick.DateChanged += (s, e) => { if (e.NewDate is { } d && d.Date != _day) { _day = d.Date; Rebuild(); } };
-        var back = Ui.Glow("", T.Cyan, () => { _day = _day.AddDays(-1); Rebuild(); }, glyph: "\uE76B");
+        var back = Ui.Glow("", T.Cyan, () => { _day = _day.AddDays(-1); Rebuild(); }, glyph: G.Left);
         // Forward stops at today; back has no lower bound.
-        var fwd = Ui.Glow("", T.Cyan, () => { if (_day < DateTime.Now.Date) { _day = _day.AddDays(1); Rebuild(); } }, glyph: "\uE76C");
+        var fwd = Ui.Glow("", T.Cyan, () => { if (_day < DateTime.Now.Date) { _day = _day.AddDays(1); Rebuild(); } }, glyph: G.Right);
         var heading = Ui.V(1, Ui.Text(_day.ToString("dddd, d MMMM yyyy"), 20, bold: true),
             Ui.Dim($"{dayTotal.Bytes()} used · {dayRows.Select(r => r.Ssid).Distinct().Count()} place(s)"));
         var nav = Ui.H(10, back, heading, fwd);

@@ -47,9 +47,9 @@ public sealed class LivePage : PageBase
         // Fill is the current speed as a share of the session peak, e.g. 5 MB/s against a 20 MB/s
         // peak gives 0.25; a zero peak shows an empty ring rather than dividing by zero.
         _ringDHost.Child = Rings.Progress(l.PeakDown <= 0 ? 0 : l.Down / l.PeakDown, T.Cyan, T.Blue, 104, 12,
-            Ui.Icon("\uE896", 22, T.Cyan));
+            Ui.Icon(G.Down, 22, T.Cyan));
         _ringUHost.Child = Rings.Progress(l.PeakUp <= 0 ? 0 : l.Up / l.PeakUp, T.LightBlue, T.Slate, 104, 12,
-            Ui.Icon("\uE898", 22, T.LightBlue));
+            Ui.Icon(G.Up, 22, T.LightBlue));
         // At one sample per second, 180 samples cover the three minutes the chart title promises.
         var h = l.History.TakeLast(180).ToList();
         _chart.Set(h.Select(x => x.Down).ToList(), h.Select(x => x.Up).ToList());
@@ -88,7 +88,7 @@ public sealed class LivePage : PageBase
     protected override void Render()
     {
         var l = S.Live;
-        Root.Children.Add(Ui.PageHeader("Live Network", S.CurrentNetwork, "\uE9D9"));
+        Root.Children.Add(Ui.PageHeader("Live Network", S.CurrentNetwork, G.Live));
 
         _dn = Ui.Text(Fmt.Speed(l.Down), 30, true);
         _up = Ui.Text(Fmt.Speed(l.Up), 30, true);
@@ -105,7 +105,7 @@ public sealed class LivePage : PageBase
 
         _chart = new AreaChart(230);
         Root.Children.Add(Ui.Card(Ui.V(8,
-            Ui.Section("Last 3 minutes", "\uE9D9"), _chart)));
+            Ui.Section("Last 3 minutes", G.Live), _chart)));
 
         // connection detail
         var adp = Adapters.Physical().Where(a => a.Status == System.Net.NetworkInformation.OperationalStatus.Up).ToList();
@@ -142,14 +142,14 @@ public sealed class LivePage : PageBase
         if (signal.Length > 0) rows.Add(Ui.Dim(signal, 11));
 
         Root.Children.Add(Ui.Cols(16, new[] { 1.0, 1 },
-            Ui.Card(Ui.V(10, new[] { Ui.Section("Connection", "\uE701", S.CurrentNetwork) }.Concat(rows).ToArray())),
+            Ui.Card(Ui.V(10, new[] { Ui.Section("Connection", G.Wifi, S.CurrentNetwork) }.Concat(rows).ToArray())),
             TalkingCard()));
 
         // session
         _sd = Ui.Text(Fmt.Bytes(l.SessionDown), 26, true);
         _su = Ui.Text(Fmt.Bytes(l.SessionUp), 26, true);
-        Root.Children.Add(Ui.Row(16, StatTileLive("Downloaded this session", _sd, "\uE896", T.Cyan),
-            StatTileLive("Uploaded this session", _su, "\uE898", T.LightBlue)));
+        Root.Children.Add(Ui.Row(16, StatTileLive("Downloaded this session", _sd, G.Down, T.Cyan),
+            StatTileLive("Uploaded this session", _su, G.Up, T.LightBlue)));
         // Render leaves rings, chart and app list empty; this fills them from the current sample.
         OnLive();
     }
@@ -160,21 +160,21 @@ public sealed class LivePage : PageBase
         _talkHost = new Border();
         if (S.IsAdmin || S.Demo)
             return Ui.Card(Ui.V(12,
-                Ui.Section("Talking right now", "\uE945", "Apps using the network in the last 10 seconds"),
+                Ui.Section("Talking right now", G.Flame, "Apps using the network in the last 10 seconds"),
                 _talkHost,
                 Ui.Dim("Measured with Windows network events. Speeds are capped so apps never add up to more than your adapters measured.", 10, TextWrapping.Wrap)));
 
         // not admin: say what we know and offer the restart
         var icon = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(12),
-            Background = T.B(T.Alpha(T.Orange, 0.2)), Child = Ui.Icon("\uE192", 18, T.Orange),
+            Background = T.B(T.Alpha(T.Orange, 0.2)), Child = Ui.Icon(G.Key, 18, T.Orange),
             HorizontalAlignment = HorizontalAlignment.Left };
         var body = new System.Collections.Generic.List<UIElement>
         {
-            Ui.Section("Talking right now", "\uE945", "Live speed per app"),
+            Ui.Section("Talking right now", G.Flame, "Live speed per app"),
             Ui.H(14, icon, Ui.V(4,
                 Ui.Text("Needs administrator rights", 14, true),
                 Ui.Dim("Windows only lets an elevated app watch which program is using the network right now. DataLens normally runs without administrator rights. You can restart it as administrator for this; Windows asks you to confirm, and DataLens only watches, it changes nothing.", 12, TextWrapping.Wrap))),
-            Ui.Glow("Run as administrator", T.Orange, () => S.RestartAsAdmin(), "\uE192")
+            Ui.Glow("Run as administrator", T.Orange, () => S.RestartAsAdmin(), G.Key)
         };
         // show last hour's per-app data instead
         var recent = S.Db.AppsBetween(System.DateTime.Now.AddHours(-1), System.DateTime.Now.AddHours(1)).Take(3).ToList();

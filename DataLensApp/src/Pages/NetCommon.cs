@@ -63,12 +63,12 @@ internal static class NetCommon
             // The share is measured against the sum of the listed apps, not down + up. For
             // example, 3 GB out of 12 GB gives 25%.
             double share = first.Total / Math.Max(apps.Sum(a => a.Total), 1);
-            l.Add(("\uE945", $"{first.Name} used {Fmt.Percent(share)} of your tracked data ({Fmt.Bytes(first.Total)}).", T.Cyan));
+            l.Add((G.Flame, $"{first.Name} used {Fmt.Percent(share)} of your tracked data ({Fmt.Bytes(first.Total)}).", T.Cyan));
         }
 
         var peak = series.OrderByDescending(s => s.Total).FirstOrDefault();
         if (peak is not null && peak.Total > 0)
-            l.Add(("\uE787", $"Heaviest {(b == Bucket.Month ? "month" : b == Bucket.Day ? "day" : "hour")}: " +
+            l.Add((G.Calendar, $"Heaviest {(b == Bucket.Month ? "month" : b == Bucket.Day ? "day" : "hour")}: " +
                              $"{peak.Date.ToString(b == Bucket.Month ? "MMMM yyyy" : b == Bucket.Day ? "ddd d MMM" : "h tt, d MMM")} with {Fmt.Bytes(peak.Total)}.", T.Slate));
 
         if (down > 0)
@@ -77,8 +77,8 @@ internal static class NetCommon
             // The .01 floor caps this at 100× when nothing is uploaded.
             double ratio = up / down;
             l.Add(ratio > 0.5
-                ? ("\uE898", $"You upload a lot: {Fmt.Percent(ratio)} as much as you download. Cloud backups or video calls?", T.LightBlue)
-                : ("\uE896", $"Downloads outweigh uploads {1 / Math.Max(ratio, .01):F1}×.", T.Cyan));
+                ? (G.Up, $"You upload a lot: {Fmt.Percent(ratio)} as much as you download. Cloud backups or video calls?", T.LightBlue)
+                : (G.Down, $"Downloads outweigh uploads {1 / Math.Max(ratio, .01):F1}×.", T.Cyan));
         }
 
         if (prev > 0 && period != Period.All)
@@ -86,7 +86,7 @@ internal static class NetCommon
             // For example, 12 GB now against 10 GB before gives +20%, shown in red. The All period
             // has no previous span, so it is skipped.
             double delta = (total - prev) / prev;
-            l.Add(("\uE72C", $"{(delta >= 0 ? "Up" : "Down")} {Fmt.Percent(Math.Abs(delta))} compared with the previous {period.Title().ToLowerInvariant()}.",
+            l.Add((G.Refresh, $"{(delta >= 0 ? "Up" : "Down")} {Fmt.Percent(Math.Abs(delta))} compared with the previous {period.Title().ToLowerInvariant()}.",
                    delta >= 0 ? T.Red : T.Green));
         }
 
@@ -96,7 +96,7 @@ internal static class NetCommon
             // The index runs Monday = 0 to Sunday = 6, so Weekday must stay in 0..6 with that
             // ordering.
             string[] days = { "Mondays", "Tuesdays", "Wednesdays", "Thursdays", "Fridays", "Saturdays", "Sundays" };
-            l.Add(("\uE121", $"You are busiest on {days[busiest.Weekday]} around {busiest.Hour:00}:00.", T.Blue));
+            l.Add((G.Clock, $"You are busiest on {days[busiest.Weekday]} around {busiest.Hour:00}:00.", T.Blue));
         }
         return l;
     }

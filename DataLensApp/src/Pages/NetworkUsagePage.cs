@@ -43,16 +43,16 @@ public sealed class NetworkUsagePage : PageBase
             _ => Math.Max((now - (db.FirstHour(_ssid) ?? now)).TotalDays, 1)
         };
 
-        Root.Children.Add(PageHeader("Data Usage", "Every network you join, every app that used it", "\uE701"));
+        Root.Children.Add(PageHeader("Data Usage", "Every network you join, every app that used it", G.Wifi));
 
         // network selector + period
         var chips = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        chips.Children.Add(Chip("All Networks", _ssid == null, () => { _ssid = null; Rebuild(); }, "\uE80F"));
+        chips.Children.Add(Chip("All Networks", _ssid == null, () => { _ssid = null; Rebuild(); }, G.Overview));
         // Only the first eight networks get a chip.
         foreach (var n in networks.Take(8))
         {
             var s = n.Ssid;
-            chips.Children.Add(Chip(s, _ssid == s, () => { _ssid = s; Rebuild(); }, "\uE701"));
+            chips.Children.Add(Chip(s, _ssid == s, () => { _ssid = s; Rebuild(); }, G.Wifi));
         }
         var chipScroll = new ScrollViewer { Content = chips, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, HorizontalScrollMode = ScrollMode.Enabled };
         var segment = Segmented(Periods.Select(x => x.Short()).ToList(), Array.IndexOf(Periods, _period), i => { _period = Periods[i]; Rebuild(); });
@@ -61,17 +61,17 @@ public sealed class NetworkUsagePage : PageBase
         Root.Children.Add(pickerRow);
 
         Root.Children.Add(Row(14,
-            StatTile.Make("Total", Fmt.Bytes(total), "\uE9D2", T.Cyan, $"{_period.Title()} · {_ssid ?? "all networks"}"),
-            StatTile.Make("Downloaded", Fmt.Bytes(down), "\uE896", T.Blue, total > 0 ? $"{Fmt.Percent(down / total)} of total" : "–"),
-            StatTile.Make("Uploaded", Fmt.Bytes(up), "\uE898", T.LightBlue, total > 0 ? $"{Fmt.Percent(up / total)} of total" : "–"),
-            StatTile.Make("Daily average", Fmt.Bytes(total / daysWindow), "\uE121", T.Slate, "per day")));
+            StatTile.Make("Total", Fmt.Bytes(total), G.Sum, T.Cyan, $"{_period.Title()} · {_ssid ?? "all networks"}"),
+            StatTile.Make("Downloaded", Fmt.Bytes(down), G.Down, T.Blue, total > 0 ? $"{Fmt.Percent(down / total)} of total" : "–"),
+            StatTile.Make("Uploaded", Fmt.Bytes(up), G.Up, T.LightBlue, total > 0 ? $"{Fmt.Percent(up / total)} of total" : "–"),
+            StatTile.Make("Daily average", Fmt.Bytes(total / daysWindow), G.Clock, T.Slate, "per day")));
 
         // over time
         var bars = new BarChart(250);
         bars.Set(NetCommon.ToColumns(series, bucket));
         var legend = H(14, H(6, Icon("\uE91F", 8, T.Down), Dim("Download")), H(6, Icon("\uE91F", 8, T.Up), Dim("Upload")));
         legend.HorizontalAlignment = HorizontalAlignment.Right;
-        Root.Children.Add(Card(V(10, Section("Usage over time", "\uE9D2", "Hover to inspect · stacked download / upload"),
+        Root.Children.Add(Card(V(10, Section("Usage over time", G.Sum, "Hover to inspect · stacked download / upload"),
             legend,
             bars), 18));
 
@@ -82,7 +82,7 @@ public sealed class NetworkUsagePage : PageBase
             center: V(0, Dim("Apps"), Text(Fmt.Bytes(apps.Sum(a => a.Total)), size: 18, bold: true)));
         donut.VerticalAlignment = VerticalAlignment.Top;
 
-        var appsCard = Card(V(14, Section("Which apps used your data", "\uE71D", "Tap an app for its own history"),
+        var appsCard = Card(V(14, Section("Which apps used your data", G.Apps, "Tap an app for its own history"),
             apps.Count == 0 ? Dim("No per-app usage in this period.", 12)
                 : Cols(22, new double[] { 0, 1 }, donut, V(14, apps.Take(12).Select((a, i) => NetCommon.AppRow(a, i, max, () => ShowApp(a))).ToArray()))));
         // Children[1] is a Grid only when there are apps. It pins the donut column to its natural
@@ -112,21 +112,21 @@ public sealed class NetworkUsagePage : PageBase
 
         var budgetRing = Rings.Progress(ratio, ringColor, T.Blue, 120, 14,
             Text(cap > 0 ? Fmt.Percent(ratio) : "–", size: 20, bold: true));
-        var budgetCard = Card(V(12, Section("Monthly budget", "\uE946", _ssid ?? "All networks"),
+        var budgetCard = Card(V(12, Section("Monthly budget", G.Info, _ssid ?? "All networks"),
             H(16, budgetRing, V(4, Text($"{Fmt.Bytes(month)} this month", 15, bold: true),
                 Dim(cap > 0 ? (forecast > cap * 1e9 ? $"On track for {Fmt.Bytes(forecast)}, over your cap" : $"On track for {Fmt.Bytes(forecast)}") : $"On track for {Fmt.Bytes(forecast)}", 12, TextWrapping.Wrap))),
             label, slider));
 
         // insights
         var insights = NetCommon.Insights(apps, series, heat, bucket, down, up, pTotal, _period);
-        var insightsView = Card(V(12, new UIElement[] { Section("Insights", "\uE946") }.Concat(
+        var insightsView = Card(V(12, new UIElement[] { Section("Insights", G.Info) }.Concat(
             insights.Count == 0
                 ? new UIElement[] { Dim("Insights appear once there is some usage.", 12) }
                 : insights.Select(i => (UIElement)H(10, Icon(i.Icon, 14, i.Color), Text(i.Text, 12, wrap: TextWrapping.Wrap))).ToArray()).ToArray()));
 
         Root.Children.Add(Cols(16, new double[] { 2, 1 }, appsCard, V(16, budgetCard, insightsView)));
 
-        Root.Children.Add(Card(V(12, Section("When you use data", "\uE121", "Busiest hours of the week (last 4+ weeks)"), Heat.Build(heat))));
+        Root.Children.Add(Card(V(12, Section("When you use data", G.Clock, "Busiest hours of the week (last 4+ weeks)"), Heat.Build(heat))));
     }
 
     async Task ShowApp(AppUsage a)

@@ -52,7 +52,7 @@ public sealed class OverviewPage : PageBase
             Root.Children.Add(Ui.Card(Ui.V(12,
                 Ui.Text("Everything is switched off", 20, true),
                 Ui.Dim("DataLens is not looking at anything on this PC right now. Choose what it may look at, and your numbers will appear here.", 13, wrap: TextWrapping.Wrap),
-                Ui.Glow("Choose what DataLens looks at", T.Cyan, () => Go?.Invoke(PageId.Settings), "\uE713")), 22, T.Blue));
+                Ui.Glow("Choose what DataLens looks at", T.Cyan, () => Go?.Invoke(PageId.Settings), G.Settings)), 22, T.Blue));
             return;
         }
 
@@ -67,8 +67,8 @@ public sealed class OverviewPage : PageBase
             // Today counts from local midnight, and the month from the first day at 00:00.
             var today = db.Totals(null, now.Date);
             var month = db.Totals(null, new DateTime(now.Year, now.Month, 1));
-            stats.Add(StatTile.Make("Used today", Fmt.Bytes(today.Down + today.Up), "\uE706", T.Cyan, $"↓ {Fmt.Bytes(today.Down)}  ↑ {Fmt.Bytes(today.Up)}"));
-            stats.Add(StatTile.Make("This month", Fmt.Bytes(month.Down + month.Up), "\uE787", T.Slate, "all networks"));
+            stats.Add(StatTile.Make("Used today", Fmt.Bytes(today.Down + today.Up), G.Sun, T.Cyan, $"↓ {Fmt.Bytes(today.Down)}  ↑ {Fmt.Bytes(today.Up)}"));
+            stats.Add(StatTile.Make("This month", Fmt.Bytes(month.Down + month.Up), G.Calendar, T.Slate, "all networks"));
         }
         if (disk)
         {
@@ -76,8 +76,8 @@ public sealed class OverviewPage : PageBase
             // With one drive, the tile turns red above 85% used. With several, it turns red if any
             // drive is above 90%, and the subtitle still names S.Storage.Volume.
             stats.Add(S.Storage.Volumes.Count <= 1
-                ? StatTile.Make("Free storage", Fmt.Size(v.Free), "\uEDA2", v.UsedFraction > .85 ? T.Red : T.Green, $"{Fmt.Percent(v.UsedFraction)} of {Fmt.Size(v.Total)} used")
-                : StatTile.Make("Free storage", Fmt.Size(S.Storage.Volumes.Sum(x => x.Free)), "\uEDA2",
+                ? StatTile.Make("Free storage", Fmt.Size(v.Free), G.Storage, v.UsedFraction > .85 ? T.Red : T.Green, $"{Fmt.Percent(v.UsedFraction)} of {Fmt.Size(v.Total)} used")
+                : StatTile.Make("Free storage", Fmt.Size(S.Storage.Volumes.Sum(x => x.Free)), G.Storage,
                     S.Storage.Volumes.Any(x => x.UsedFraction > .9) ? T.Red : T.Green, $"across {S.Storage.Volumes.Count} drives · {v.Name} {Fmt.Size(v.Free)} free"));
         }
         if (ssd)
@@ -86,7 +86,7 @@ public sealed class OverviewPage : PageBase
             // A missing or limited score shows a dash. The subtitle then reflects whether the SSD
             // check is loading, loaded or never run.
             stats.Add(StatTile.Make(S.Ssd.Disks.Count > 1 ? "Drive health" : "SSD health",
-                h is null || h.Limited ? "–" : $"{h.Score} / 100", "\uEB51", T.Blue,
+                h is null || h.Limited ? "–" : $"{h.Score} / 100", G.Ssd, T.Blue,
                 h?.Label ?? (S.Ssd.Loading ? "checking…" : S.Ssd.Loaded ? "not available" : "open SSD Health to check")));
         }
         Root.Children.Add(Ui.Row(14, stats.ToArray()));
@@ -98,9 +98,9 @@ public sealed class OverviewPage : PageBase
             var top7 = db.Apps(null, Period.Week).Take(5).ToList();
             var spark = new BarChart(190);
             spark.Set(NetCommon.ToColumns(s7, Bucket.Day));
-            var left = Ui.Card(Ui.V(10, Ui.Section("Last 7 days", "\uE9D2", null, Ui.Glow("Details", T.Cyan, () => Go?.Invoke(PageId.Network))), spark), 18);
+            var left = Ui.Card(Ui.V(10, Ui.Section("Last 7 days", G.Sum, null, Ui.Glow("Details", T.Cyan, () => Go?.Invoke(PageId.Network))), spark), 18);
             var right = Ui.Card(Ui.V(12,
-                Ui.Section("Top data users (7 days)", "\uE945"),
+                Ui.Section("Top data users (7 days)", G.Flame),
                 top7.Count == 0 ? Ui.Dim("No usage recorded yet.") :
                     Ui.V(10, top7.Select((a, i) =>
                     {
@@ -119,7 +119,7 @@ public sealed class OverviewPage : PageBase
             // list is empty, the text says whether a scan is running.
             var cats = S.Storage.Categories.OrderByDescending(c => c.Bytes).Take(5).ToList();
             var left = Ui.Card(Ui.V(12,
-                Ui.Section("Storage at a glance", "\uEDA2", null, Ui.Glow("Open", T.Cyan, () => Go?.Invoke(PageId.Storage))),
+                Ui.Section("Storage at a glance", G.Storage, null, Ui.Glow("Open", T.Cyan, () => Go?.Invoke(PageId.Storage))),
                 cats.Count == 0 ? Ui.Dim(S.Storage.Scanning ? "Measuring your drive in the background…" : "Open Storage to measure your drive. It is remembered afterwards.") :
                     Ui.V(9, cats.Select(c =>
                     {
@@ -130,10 +130,10 @@ public sealed class OverviewPage : PageBase
                     }).ToArray())), 18);
             long reclaim = S.Storage.Reclaimable;
             var right = Ui.Card(Ui.V(12,
-                Ui.Section("Suggestions", "\uE945", null, Ui.Glow("Free up space", T.Green, () => Go?.Invoke(PageId.Cleanup))),
+                Ui.Section("Suggestions", G.Cleanup, null, Ui.Glow("Free up space", T.Green, () => Go?.Invoke(PageId.Cleanup))),
                 S.Storage.CleanupLoaded
                     ? (reclaim > 0
-                        ? Ui.H(8, Ui.Icon("\uE945", 14, T.Green), Ui.Text(Fmt.Size(reclaim) + " can be reclaimed safely (caches, temp files, build data).", 12, wrap: TextWrapping.Wrap))
+                        ? Ui.H(8, Ui.Icon(G.Cleanup, 14, T.Green), Ui.Text(Fmt.Size(reclaim) + " can be reclaimed safely (caches, temp files, build data).", 12, wrap: TextWrapping.Wrap))
                         : Ui.Dim("Nothing obvious to clean up right now.", 12, wrap: TextWrapping.Wrap))
                     : Ui.Dim(S.Storage.CleanupLoading ? "Looking for things you can clean up…" : "Open Free Up Space to look for caches and large files.", 12, wrap: TextWrapping.Wrap)), 18);
             Root.Children.Add(Ui.Cols(16, [1, 1], left, right));

@@ -78,7 +78,7 @@ public abstract class PageBase : UserControl
         Root.Children.Add(Ui.Card(Ui.V(12,
             Ui.Text("Your trial has ended", 22, true),
             Ui.Dim("Unlock DataLens once, for good, to see your usage, storage and cleanup tools again. Usage keeps being recorded in the tray in the meantime.", 13, TextWrapping.Wrap),
-            Ui.Glow("Enter license key", T.Cyan, () => Go?.Invoke(PageId.Settings), "\uE192")),
+            Ui.Glow("Enter license key", T.Cyan, () => Go?.Invoke(PageId.Settings), G.Key)),
             pad: 22, accent: T.Blue));
     }
 

@@ -41,13 +41,13 @@ public sealed class SettingsPage : PageBase
     private string _key = "";
     protected override void Render()
     {
-        Root.Children.Add(Ui.PageHeader("Settings", "Make DataLens work the way you like", "\uE713"));
+        Root.Children.Add(Ui.PageHeader("Settings", "Make DataLens work the way you like", G.Settings));
 
         var p = S.Prefs;
 
         // Switching one off hides its tabs right away and
         // DataLens simply stops counting that kind of data.
-        var whatList = Ui.V(14, Ui.Section("What DataLens looks at", "\uE946",
+        var whatList = Ui.V(14, Ui.Section("What DataLens looks at", G.Info,
             "Switch off what you don't need. DataLens stops reading it and hides its tabs. Data already saved is kept."));
         foreach (var f in Features.All)
         {
@@ -71,7 +71,7 @@ public sealed class SettingsPage : PageBase
             sw.VerticalAlignment = VerticalAlignment.Center;
             whatList.Children.Add(line);
         }
-        whatList.Children.Add(Ui.Glow("Replay the welcome tour", T.Cyan, () => MainWindow.ReplayTour(), "\uE72C"));
+        whatList.Children.Add(Ui.Glow("Replay the welcome tour", T.Cyan, () => MainWindow.ReplayTour(), G.Refresh));
         Root.Children.Add(Ui.Card(whatList));
 
         // Empty On and Off content hides the default labels. The handler is attached after IsOn is
@@ -93,7 +93,7 @@ public sealed class SettingsPage : PageBase
         }
 
         // ---- General ------------------------------------------------------
-        var general = Ui.V(14, Ui.Section("General", "\uE713"),
+        var general = Ui.V(14, Ui.Section("General", G.Settings),
             RowOf("Start with Windows", "Keeps recording usage in the tray after you sign in.",
                 Tog(StartupTask.Enabled, on =>
                 {
@@ -111,12 +111,12 @@ public sealed class SettingsPage : PageBase
         var lastSync = S.LastSync is { } t ? $"Last read from Windows at {t:HH:mm}." : "Not read yet.";
         // DataDir is quoted for explorer.exe so a path with spaces stays one argument. "Last
         // error" appears only when SyncError is set.
-        var data = Ui.V(12, Ui.Section("Your data", "\uEDA2"),
+        var data = Ui.V(12, Ui.Section("Your data", G.Storage),
             Ui.Dim($"Usage is read from Windows (about 60 days) and saved on this PC in {AppPaths.DataDir}. " +
                    $"Nothing is sent anywhere except license checks. {lastSync}" +
                    (S.SyncError is { } e ? " Last error: " + e : ""), 12),
-            Ui.H(10, Ui.Glow("Read from Windows now", T.Cyan, () => S.SyncAsync(), "\uE72C"),
-                     Ui.Glow("Open data folder", T.Blue, () => System.Diagnostics.Process.Start("explorer.exe", '"' + AppPaths.DataDir + '"'), "\uE8B7")));
+            Ui.H(10, Ui.Glow("Read from Windows now", T.Cyan, () => S.SyncAsync(), G.Refresh),
+                     Ui.Glow("Open data folder", T.Blue, () => System.Diagnostics.Process.Start("explorer.exe", '"' + AppPaths.DataDir + '"'), G.Folder)));
         var dataCard = Ui.Card(data);
 
         // The General and Data cards share one row in equal columns.
@@ -126,10 +126,10 @@ public sealed class SettingsPage : PageBase
         // Without admin rights Windows isn't allowed to open its own SMART disk
         // report, so drive wear and temperature can't be read.
         var admin = S.IsAdmin
-            ? Ui.V(8, Ui.Section("Administrator mode", "\uE192", null, Ui.Pill("On", T.Orange, 11)),
+            ? Ui.V(8, Ui.Section("Administrator mode", G.Key, null, Ui.Pill("On", T.Orange, 11)),
                 Ui.Dim("DataLens is running as administrator, so drive wear and temperature can be read. Go back to normal mode when you don't need them.", 12),
                 Ui.Glow("Restart in normal mode", T.Cyan, () => S.RestartNormal()))
-            : Ui.V(8, Ui.Section("Administrator mode", "\uE192", null, Ui.Pill("Off", T.Green, 11)),
+            : Ui.V(8, Ui.Section("Administrator mode", G.Key, null, Ui.Pill("Off", T.Green, 11)),
                 Ui.Dim("DataLens runs without administrator rights. Restart it as administrator only if you want SSD wear and temperature, or live speed per app. Windows asks you to confirm.", 12),
                 Ui.Glow("Run as administrator", T.Orange, () => S.RestartAsAdmin()));
         Root.Children.Add(Ui.Card(admin));
@@ -139,7 +139,7 @@ public sealed class SettingsPage : PageBase
 
         // ---- About --------------------------------------------------------
         Root.Children.Add(Ui.Card(Ui.V(6,
-            Ui.Section("About", "\uE946"),
+            Ui.Section("About", G.Info),
             Ui.Text("DataLens for Windows 1.0", 13, bold: true),
             Ui.Dim("Runs without administrator rights. Deleted files always go to the Recycle Bin, after you confirm. Windows reports app usage a few minutes late, so the newest hour may still change.", 12))));
     }
@@ -163,7 +163,7 @@ public sealed class SettingsPage : PageBase
         // The header row is a Grid from Ui.Cols, and its badge column is set to Auto just after.
         var stack = new System.Collections.Generic.List<UIElement>
         {
-            Ui.Cols(10, new double[] { 1, 0 }, Ui.Section("License", "\uE192"), badge),
+            Ui.Cols(10, new double[] { 1, 0 }, Ui.Section("License", G.Key), badge),
         };
         ((Grid)stack[0]).ColumnDefinitions[1].Width = GridLength.Auto;
 

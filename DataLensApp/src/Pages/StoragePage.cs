@@ -27,9 +27,9 @@ public sealed class StoragePage : StoragePageBase
         // uses its own Scanning flag and shows progress.
         var btn = Glow(elsewhere ? (st.ScanningVolume != null ? "Scanning…" : "Scan now")
                                  : (st.Scanning ? $"Scanning… {st.ScanProgress:P0}" : "Scan now"),
-                       T.Cyan, () => { if (elsewhere) { if (st.ScanningVolume == null) st.ScanVolumeAsync(sel, true); } else if (!st.Scanning) st.ScanAsync(); }, "\uE72C");
+                       T.Cyan, () => { if (elsewhere) { if (st.ScanningVolume == null) st.ScanVolumeAsync(sel, true); } else if (!st.Scanning) st.ScanAsync(); }, G.Refresh);
         Root.Children.Add(PageHeader("Storage", st.Volumes.Count <= 1 ? "Where every gigabyte of your PC went"
-                                                                      : $"{st.Volumes.Count} drives in this PC · where every gigabyte went", "\uEDA2", btn));
+                                                                      : $"{st.Volumes.Count} drives in this PC · where every gigabyte went", G.Storage, btn));
 
         if (st.Volumes.Count > 1) Root.Children.Add(VolumePicker());
 
@@ -40,7 +40,7 @@ public sealed class StoragePage : StoragePageBase
         // the chart silently filling itself in.
         if (st.LastScan is null)
         {
-            Root.Children.Add(LoadingCard.Make("Measuring your drive", "\uEDA2",
+            Root.Children.Add(LoadingCard.Make("Measuring your drive", G.Storage,
                 "Windows keeps no ready-made list of folder sizes, so DataLens adds up your " +
                 "files itself. It works quietly in the background, so you can keep using your PC. " +
                 "A drive with millions of files can take a few minutes the first time; after that " +
@@ -116,7 +116,7 @@ public sealed class StoragePage : StoragePageBase
             {
                 // A positive change means growth, shown red with "+". Zero or negative uses the
                 // green "-" styling.
-                var g = Cols(8, [0, 1, 0], [Icon(ch.Bytes > 0 ? "\uE898" : "\uE896", 12, ch.Bytes > 0 ? T.Red : T.Green),
+                var g = Cols(8, [0, 1, 0], [Icon(ch.Bytes > 0 ? G.Up : G.Down, 12, ch.Bytes > 0 ? T.Red : T.Green),
                              Text(ch.Name, 12, maxLines:1), Text((ch.Bytes > 0 ? "+" : "-") + Fmt.Size(Math.Abs(ch.Bytes)), 12, true, T.B(ch.Bytes > 0 ? T.Red : T.Green), maxLines:1)]);
                 g.ColumnDefinitions[0].Width = GridLength.Auto; g.ColumnDefinitions[2].Width = GridLength.Auto;
                 return (UIElement)g;
@@ -125,7 +125,7 @@ public sealed class StoragePage : StoragePageBase
         // The chart needs at least two scans to draw, so a blank Border holds its place until
         // then.
         var detail = Card(V(10,
-            Section("What happened to your space?", "\uE787", st.ChangesSince is { } since ? $"Changes since {since:d MMM yyyy}" : "Needs two scans"),
+            Section("What happened to your space?", G.History, st.ChangesSince is { } since ? $"Changes since {since:d MMM yyyy}" : "Needs two scans"),
             history.Count > 1 ? chart : new Border(), changes), 18);
 
         // hidden eaters
@@ -143,9 +143,9 @@ public sealed class StoragePage : StoragePageBase
             eaters.Add(Eater("Previous Windows installation", "Left after a big update. Remove with Disk Cleanup.", "see Free Up Space"));
         if (eaters.Count == 0) eaters.Add(Dim("Nothing unusual found.", 12));
 
-        var eat = Card(V(12, [Section("Hidden space eaters", "\uE946", null), .. eaters]), 18);
+        var eat = Card(V(12, [Section("Hidden space eaters", G.Info, null), .. eaters]), 18);
 
-        Root.Children.Add(Cols(16, [2, 1], [Card(V(14, Section("By category", "\uE80F", "Click a folder row to explore inside it"),
+        Root.Children.Add(Cols(16, [2, 1], [Card(V(14, Section("By category", G.Overview, "Click a folder row to explore inside it"),
             cats.Count != 0 ? list : Dim("Nothing scanned yet.", 12)), 18), V(16, detail, eat)]));
     }
 
@@ -162,7 +162,7 @@ public sealed class StoragePage : StoragePageBase
             // Above 90% used is red and above 75% is yellow. For example, 0.80 shows yellow and
             // 0.75 stays cyan.
             var accent = v.UsedFraction > 0.90 ? T.Red : v.UsedFraction > 0.75 ? T.Yellow : T.Cyan;
-            var head = Cols(8, [1, 0], [Text(v.Title, 12.5, true, maxLines:1), Icon(v.Removable ? "\uE8EA" : "\uEDA2", 13, T.Slate)]);
+            var head = Cols(8, [1, 0], [Text(v.Title, 12.5, true, maxLines:1), Icon(v.Removable ? G.Phone : G.Storage, 13, T.Slate)]);
             head.ColumnDefinitions[1].Width = GridLength.Auto;
             var inner = V(7, head, Bar(v.UsedFraction, accent, 6), Dim($"{Fmt.Size(v.Free)} free of {Fmt.Size(v.Total)}", 11));
             var c = Card(inner, 14, sel ? accent : null);
@@ -187,7 +187,7 @@ public sealed class StoragePage : StoragePageBase
             // A cache miss starts a scan only if no other drive is being scanned. Otherwise the
             // loading card just waits.
             if (st.ScanningVolume == null) st.ScanVolumeAsync(v, false);
-            Root.Children.Add(LoadingCard.Make($"Measuring {v.Title}", "\uEDA2",
+            Root.Children.Add(LoadingCard.Make($"Measuring {v.Title}", G.Storage,
                 "Windows keeps no ready-made list of folder sizes, so DataLens adds up the files on the " +
                 "drive itself. A big drive with many small files can take a minute or two. Nothing is " +
                 "changed or deleted.",
@@ -231,7 +231,7 @@ public sealed class StoragePage : StoragePageBase
 
         double max = Math.Max(1, cats.DefaultIfEmpty().Max(c => c?.Bytes ?? 0));
         var list = V(14, cats.Select((c, i) => (UIElement)CategoryRow(c, i, max)).ToArray());
-        Root.Children.Add(Card(V(14, Section($"Folders on {v.Name}", "\uE80F", $"Measured {when:t}. Click a folder to explore inside it"),
+        Root.Children.Add(Card(V(14, Section($"Folders on {v.Name}", G.Overview, $"Measured {when:t}. Click a folder to explore inside it"),
             cats.Count != 0 ? list : Dim("Nothing readable found on this drive.", 12)), 18));
         Root.Children.Add(Dim("Free Up Space and app removal only touch your own folders on the Windows " +
             "drive. Other drives are shown so you can see where the space went; open a folder row to " +
@@ -299,7 +299,7 @@ public sealed class StoragePage : StoragePageBase
             double total = kids.Sum(k => (double)k.Bytes);
 
             var header = V(8);
-            header.Children.Add(Cols(8, [0, 1], [Glow("Up", T.Cyan, () => { if (stack.Count > 0) Go(stack.Pop()); }, "\uE76B"),
+            header.Children.Add(Cols(8, [0, 1], [Glow("Up", T.Cyan, () => { if (stack.Count > 0) Go(stack.Pop()); }, G.Left),
                 Dim($"{p}  ·  {Fmt.Size(total)}", 11)]));
             (((Grid)header.Children[0]).ColumnDefinitions[0]).Width = GridLength.Auto;
             foreach (var k in kids.Take(40))

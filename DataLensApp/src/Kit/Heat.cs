@@ -49,7 +49,7 @@ public static class Heat
         {
             var l = Ui.Dim($"{h:00}:00", 10, TextWrapping.NoWrap);
             l.HorizontalAlignment = HorizontalAlignment.Left;
-            l.Margin = new Thickness(h * 100.0 / 24.0 * 0 + (h / 24.0) * 100.0 * 0 + h * 0.0 + 0);
+            l.Margin = new Thickness(0);
             strip.Children.Add(l);
         }
         // one equal column per label

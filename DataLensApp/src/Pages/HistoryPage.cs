@@ -111,7 +111,7 @@ public sealed class HistoryPage : PageBase
             return new Column(key, segs, "ddd d MMM, HH:00", "HH:00");
         }).ToList();
         var dayChart = new BarChart(190);
-        dayChart.Set(hourly.Select(c => c with { }).ToList());
+        dayChart.Set(hourly);
 
         var apps = db.AppsBetween(_day, _day.AddDays(1)).Take(8).ToList();
         var max = apps.Count == 0 ? 1 : apps.Max(a => a.Total);

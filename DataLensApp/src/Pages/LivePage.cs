@@ -190,7 +190,7 @@ public sealed class LivePage : PageBase
     static Border StatTileLive(string title, TextBlock value, string glyph, Windows.UI.Color c)
     {
         var head = Ui.H(10, Ui.IconBox(glyph, c, 28), Ui.Dim(title));
-        ((head.Children[1] as FrameworkElement)!).VerticalAlignment = VerticalAlignment.Center;
+        ((FrameworkElement)head.Children[1]).VerticalAlignment = VerticalAlignment.Center;
         return Ui.Card(Ui.V(8, head, value), pad: 16, accent: c);
     }
 }

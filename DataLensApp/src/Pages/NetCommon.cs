@@ -28,14 +28,14 @@ internal static class NetCommon
         var total = Ui.Text(Fmt.Bytes(a.Total), 13, true);
         total.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Right;
         var head = Ui.Cols(8, [1, 0], Ui.Text(a.Name, 13, true), total);
-        ((ColumnDefinition)head.ColumnDefinitions[1]).Width = GridLength.Auto;
+        head.ColumnDefinitions[1].Width = GridLength.Auto;
         var row = Ui.V(4, head,
             Ui.Bar(a.Total / Math.Max(max, 1), T.At(i), 5),
             Ui.H(10,
                 Ui.Text("↓ " + Fmt.Bytes(a.Down), 11, false, T.B(T.Cyan)),
                 Ui.Text("↑ " + Fmt.Bytes(a.Up), 11, false, T.B(T.LightBlue))));
         var outer = Ui.Cols(12, [0, 1], Ui.Letter(a.Name, i, 26), row);
-        ((ColumnDefinition)outer.ColumnDefinitions[0]).Width = GridLength.Auto;
+        outer.ColumnDefinitions[0].Width = GridLength.Auto;
         ((FrameworkElement)outer.Children[0]).VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Top;
         // Hover and tap feedback are attached only when a click handler is given, so rows without
         // one stay inert.

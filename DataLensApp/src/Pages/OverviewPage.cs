@@ -42,7 +42,7 @@ public sealed class OverviewPage : PageBase
         var head = Ui.Cols(10, [1, 0],
             Ui.V(4, Ui.Text(greet, 32, true), Ui.Dim("Here's what your PC has been up to.", 13)),
             net ? (UIElement)Ui.Pill(S.CurrentNetwork, T.Cyan, 12) : new Border());
-        ((ColumnDefinition)head.ColumnDefinitions[1]).Width = GridLength.Auto;
+        head.ColumnDefinitions[1].Width = GridLength.Auto;
         ((FrameworkElement)head.Children[1]).VerticalAlignment = VerticalAlignment.Top;
         Root.Children.Add(head);
 
@@ -105,8 +105,8 @@ public sealed class OverviewPage : PageBase
                     Ui.V(10, top7.Select((a, i) =>
                     {
                         var r = Ui.Cols(10, [0, 1, 0], Ui.Letter(a.Name, i, 24), Ui.Text(a.Name, 13, true), Ui.Text(Fmt.Bytes(a.Total), 13, true));
-                        ((ColumnDefinition)r.ColumnDefinitions[0]).Width = GridLength.Auto;
-                        ((ColumnDefinition)r.ColumnDefinitions[2]).Width = GridLength.Auto;
+                        r.ColumnDefinitions[0].Width = GridLength.Auto;
+                        r.ColumnDefinitions[2].Width = GridLength.Auto;
                         return (UIElement)r;
                     }).ToArray())), 18);
             // The chart takes two thirds of the width and the top-users list one third.
@@ -124,8 +124,8 @@ public sealed class OverviewPage : PageBase
                     Ui.V(9, cats.Select(c =>
                     {
                         var r = Ui.Cols(10, [0, 1, 0], Ui.Icon(G.ForCategory(c.Icon), 14, T.Cyan), Ui.Text(c.Name, 12), Ui.Text(Fmt.Size(c.Bytes), 12, true));
-                        ((ColumnDefinition)r.ColumnDefinitions[0]).Width = GridLength.Auto;
-                        ((ColumnDefinition)r.ColumnDefinitions[2]).Width = GridLength.Auto;
+                        r.ColumnDefinitions[0].Width = GridLength.Auto;
+                        r.ColumnDefinitions[2].Width = GridLength.Auto;
                         return (UIElement)r;
                     }).ToArray())), 18);
             long reclaim = S.Storage.Reclaimable;

@@ -51,19 +51,18 @@ public sealed class SettingsPage : PageBase
             "Switch off what you don't need. DataLens stops reading it and hides its tabs. Data already saved is kept."));
         foreach (var f in Features.All)
         {
-            var fi = f;
-            var sw = new FluidSwitch(Features.Get(p, fi.Key), fi.Color, fi.Title);
+            var sw = new FluidSwitch(Features.Get(p, f.Key), f.Color, f.Title);
             // The choice is saved at once. The features are reapplied after the delay on a
             // thread-pool continuation, which is why RunOnUi is needed.
             sw.Toggled += on =>
             {
-                Features.Set(p, fi.Key, on);
+                Features.Set(p, f.Key, on);
                 p.Save();
                 // The switch animates over ~400ms; rebuilding under it would cut it off.
                 _ = System.Threading.Tasks.Task.Delay(480).ContinueWith(_ => S.RunOnUi(() => S.ApplyFeatures(false)));
             };
             var line = Ui.Cols(14, new double[] { 0, 1, 0 },
-                Ui.IconBox(fi.Glyph, fi.Color, 38), Ui.V(2, Ui.Text(fi.Title, 13, bold: true), Ui.Dim(fi.Summary + "  Tabs: " + fi.Tabs, 11)), sw);
+                Ui.IconBox(f.Glyph, f.Color, 38), Ui.V(2, Ui.Text(f.Title, 13, bold: true), Ui.Dim(f.Summary + "  Tabs: " + f.Tabs, 11)), sw);
             // The icon and switch columns size to their content, so the middle text column takes
             // the remaining width.
             line.ColumnDefinitions[0].Width = GridLength.Auto;

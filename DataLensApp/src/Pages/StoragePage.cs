@@ -157,7 +157,6 @@ public sealed class StoragePage : StoragePageBase
         var wrap = new VariableSizedWrapGrid { Orientation = Orientation.Horizontal, ItemWidth = 246, MaximumRowsOrColumns = 5 };
         foreach (var v in st.Volumes)
         {
-            var vv = v;
             bool sel = v.Name.Equals(st.SelectedVolume.Name, StringComparison.OrdinalIgnoreCase);
             // Above 90% used is red and above 75% is yellow. For example, 0.80 shows yellow and
             // 0.75 stays cyan.
@@ -170,7 +169,7 @@ public sealed class StoragePage : StoragePageBase
             c.Margin = new Thickness(0, 0, 12, 12);
             // A null name means the Windows drive. Rebuild re-renders the page for the new
             // selection.
-            c.Tapped += (_, _) => { st.SelectedName = vv.IsSystem ? null : vv.Name; Rebuild(); };
+            c.Tapped += (_, _) => { st.SelectedName = v.IsSystem ? null : v.Name; Rebuild(); };
             wrap.Children.Add(c);
         }
         return wrap;

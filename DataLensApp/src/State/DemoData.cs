@@ -57,7 +57,7 @@ public static class DemoData
             double diurnal =
                 hod < 6 ? 0.05 :
                 hod < 9 ? 0.4 :
-                hod < 18 ? (workday ? 0.8 : 0.8) :
+                hod < 18 ? 0.8 :
                 hod < 23 ? 1.4 : 0.5;
             // The random factor lies in [0.4, 1.4). An evening hour with NextDouble 0.6 gives 1.4
             // * 1.0 = 1.4, which is 126 MB after scaling.

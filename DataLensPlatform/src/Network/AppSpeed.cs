@@ -6,7 +6,7 @@ using Microsoft.Diagnostics.Tracing.Session;
 
 namespace DataLens.Platform.Network;
 
-public sealed record AppSpeed(string Name, Double Down, Double Up);
+public sealed record AppSpeed(string Name, double Down, double Up);
 
 /// Live up/down per app from the kernel's own network ETW provider. No sampling of socket tables, so short
 /// sessions count, and an adapter switch does not zero anything.
@@ -121,14 +121,14 @@ public sealed class AppSpeedMonitor : IDisposable
         }
     }
 
-    const uint PQUERY = 0x1000;
+    const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
     [DllImport("kernel32.dll")] static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
     [DllImport("kernel32.dll")] static extern bool CloseHandle(IntPtr h);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] static extern bool QueryFullProcessImageNameW(IntPtr h, int flags, StringBuilder sb, ref int size);
 
     static string? ImagePath(int pid)
     {
-        var h = OpenProcess(PQUERY, false, pid);
+        var h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
         if (h == IntPtr.Zero) return null;            // system processes and elevated ones politely say no
         try
         {
@@ -159,7 +159,7 @@ public sealed class AppSpeedMonitor : IDisposable
 
     /// Scales the per-app rates down so their sum does not exceed a measured machine total; rates already
     /// within it stay unchanged. `totalDown`/`totalUp` are what the adapter measured over the same window.
-    public static List<AppSpeed> CapToTotals(List<AppSpeed> apps, Double totalDown, Double totalUp)
+    public static List<AppSpeed> CapToTotals(List<AppSpeed> apps, double totalDown, double totalUp)
     {
         var d = apps.Sum(a => a.Down);
         var u = apps.Sum(a => a.Up);

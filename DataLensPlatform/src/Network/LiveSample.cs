@@ -5,4 +5,4 @@ namespace DataLens.Platform.Network;
 /// <summary>
 /// One pair of Down and Up rates taken at Time.
 /// </summary>
-public sealed record LiveSample(DateTime Time, Double Down, Double Up);
+public sealed record LiveSample(DateTime Time, double Down, double Up);

@@ -160,7 +160,7 @@ public sealed class UsageCollector(UsageDb db)
 
     private async Task<int> ReadHour(string name, List<NetworkProfile> profs, long h)
     {
-        long of = 0, out_ = 0;
+        long totalIn = 0, totalOut = 0;
         var rows = new List<(string App, long In, long Out)>();
         foreach (var p in profs)
         {
@@ -171,7 +171,7 @@ public sealed class UsageCollector(UsageDb db)
                 // as it was.
                 if (await Total(p.Profile, h, h + 3600) is not { } t) { _mark = Math.Min(_mark, h + RereadHours * 3600L); return 0; }
                 var (ifRx, ifTx) = t;
-                of += (long)ifRx; out_ += (long)ifTx;
+                totalIn += (long)ifRx; totalOut += (long)ifTx;
                 // Per-app rows are fetched only for profiles with bytes in this hour.
                 if (ifRx + ifTx == 0) continue;
 
@@ -187,8 +187,8 @@ public sealed class UsageCollector(UsageDb db)
         }
 
         // An hour with no interface bytes writes nothing and leaves any stored row as it was.
-        if (of + out_ == 0) return 0;
-        db.ReplaceHour(h, name, of, out_, rows);
+        if (totalIn + totalOut == 0) return 0;
+        db.ReplaceHour(h, name, totalIn, totalOut, rows);
         return 1;
     }
 }

@@ -14,13 +14,13 @@ public static class CleanupCatalogue
     {
         string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // Joins onto the user profile folder itself, e.g. home + ".nuget\packages".
-        string Roaming(string s) => Path.Combine(home, s);
+        string UnderHome(string s) => Path.Combine(home, s);
         string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         string Lapp(string s) => Path.Combine(local, s);
 
-        // kind, label, description, icon, path, risk, cleanup kind, (command, needs admin)
-        var known = new List<(string Kind, string Label, string Desc, string Icon, string Path, Risk Risk,
-            CleanupKind Kind2, (string? Command, bool NeedsAdmin) Extra)>
+        // id, label, description, icon, path, risk, cleanup kind, (command, needs admin)
+        var known = new List<(string Id, string Label, string Desc, string Icon, string Path, Risk Risk,
+            CleanupKind Kind, (string? Command, bool NeedsAdmin) Extra)>
         {
             ("temp", "Temporary files", "Files apps leave in your Temp folder. Files that are in use are skipped.", "clock",
              Path.GetTempPath().TrimEnd('\\'), Risk.Safe, CleanupKind.TrashContents, (null, false)),
@@ -37,21 +37,21 @@ public static class CleanupCatalogue
             ("inet", "Windows web cache", "Cached web content used by Windows and Edge WebView.", "globe",
              Lapp(@"Microsoft\Windows\INetCache"), Risk.Safe, CleanupKind.TrashContents, (null, false)),
             ("nuget", "NuGet package cache", "Downloaded .NET packages. They are restored when a project needs them.", "box",
-             Roaming(@".nuget\packages"), Risk.Safe, CleanupKind.Command, ("dotnet nuget locals all --clear", false)),
+             UnderHome(@".nuget\packages"), Risk.Safe, CleanupKind.Command, ("dotnet nuget locals all --clear", false)),
             ("npm", "npm cache", "Downloaded packages. `npm install` re-downloads when required.", "box",
              Lapp(@"npm-cache"), Risk.Safe, CleanupKind.Command, ("npm cache clean --force", false)),
             ("pip", "pip cache", "Downloaded Python packages.", "box",
              Lapp(@"pip\Cache"), Risk.Safe, CleanupKind.Command, ("pip cache purge", false)),
             ("gradle", "Gradle caches", "Build dependencies cached by Gradle / Android builds.", "cube",
-             Roaming(@".gradle\caches"), Risk.Safe, CleanupKind.TrashContents, (null, false)),
+             UnderHome(@".gradle\caches"), Risk.Safe, CleanupKind.TrashContents, (null, false)),
             ("cargo", "Rust (cargo) registry", "Downloaded crates and git checkouts.", "gear",
-             Roaming(@".cargo\registry"), Risk.Safe, CleanupKind.TrashContents, (null, false)),
+             UnderHome(@".cargo\registry"), Risk.Safe, CleanupKind.TrashContents, (null, false)),
             ("conda", "Anaconda package cache", "Downloaded conda packages and tarballs.", "leaf",
-             Roaming(@"anaconda3\pkgs"), Risk.Safe, CleanupKind.Command, ("conda clean --all", false)),
+             UnderHome(@"anaconda3\pkgs"), Risk.Safe, CleanupKind.Command, ("conda clean --all", false)),
             ("docker", "Docker Desktop data", "Images, containers and volumes. Prune from Docker rather than deleting the files.", "box",
              Lapp(@"Docker\wsl"), Risk.Caution, CleanupKind.Command, ("docker system prune -a --volumes", false)),
             ("avd", "Android emulators", "Virtual devices you created. Delete unused ones in Android Studio > Device Manager.", "phone",
-             Roaming(@".android\avd"), Risk.Review, CleanupKind.RevealOnly, (null, false)),
+             UnderHome(@".android\avd"), Risk.Review, CleanupKind.RevealOnly, (null, false)),
             ("winold", "Previous Windows installation", "Left after a big Windows update. Remove it with Disk Cleanup (needs administrator rights).", "wrench",
              @"C:\Windows.old", Risk.Review, CleanupKind.RevealOnly, (null, false)),
             ("wu", "Windows Update downloads", "Update files already installed. Remove them with Disk Cleanup.", "wrench",
@@ -75,7 +75,7 @@ public static class CleanupCatalogue
                 // Folders of 5 MB or less are dropped. The lock is needed because these
                 // continuations can run concurrently on pool threads.
                 if (size > 5_000_000)
-                    lock (items) items.Add(new CleanupItem(d.Kind, d.Label, d.Desc, d.Icon, new[] { d.Path }, size, d.Risk, d.Kind2, d.Extra.Command, d.Extra.NeedsAdmin));
+                    lock (items) items.Add(new CleanupItem(d.Id, d.Label, d.Desc, d.Icon, new[] { d.Path }, size, d.Risk, d.Kind, d.Extra.Command, d.Extra.NeedsAdmin));
             }
             catch (OperationCanceledException) { }
             finally { gate.Release(); }

@@ -25,8 +25,8 @@ public static class LoadingCard
         var stepList = Ui.V(9);
         foreach (var s in steps)
         {
-            var i = Ui.Icon(G.Clock, 13, Color.FromArgb(90, 255, 255, 255)); var t = Ui.Text(s, 12.5, false, T.W(0.45));
-            rows.Add((i, t)); stepList.Children.Add(Ui.H(10, new Border { Width = 18, Child = i }, t));
+            var icon = Ui.Icon(G.Clock, 13, Color.FromArgb(90, 255, 255, 255)); var t = Ui.Text(s, 12.5, false, T.W(0.45));
+            rows.Add((icon, t)); stepList.Children.Add(Ui.H(10, new Border { Width = 18, Child = icon }, t));
         }
         // The status line stays collapsed when no live provider is given.
         var liveText = Ui.Text("", 12.5, true, T.B(T.Cyan)); liveText.Visibility = live is null ? Visibility.Collapsed : Visibility.Visible;
@@ -49,10 +49,10 @@ public static class LoadingCard
                 // pending.
                 for (int i = 0; i < rows.Count; i++)
                 {
-                    var (i2, t) = rows[i];
-                    if (i < step) { i2.Glyph = G.Check; i2.Foreground = T.B(T.Green); t.Foreground = T.W(0.8); }
-                    else if (i == step) { i2.Glyph = G.Refresh; i2.Foreground = T.B(T.Cyan); t.Foreground = T.B(Microsoft.UI.Colors.White); }
-                    else { i2.Glyph = G.Clock; i2.Foreground = T.W(0.35); t.Foreground = T.W(0.45); }
+                    var (icon, t) = rows[i];
+                    if (i < step) { icon.Glyph = G.Check; icon.Foreground = T.B(T.Green); t.Foreground = T.W(0.8); }
+                    else if (i == step) { icon.Glyph = G.Refresh; icon.Foreground = T.B(T.Cyan); t.Foreground = T.B(Microsoft.UI.Colors.White); }
+                    else { icon.Glyph = G.Clock; icon.Foreground = T.W(0.35); t.Foreground = T.W(0.45); }
                 }
             }
             Apply(); pulse.Begin();

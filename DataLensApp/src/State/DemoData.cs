@@ -83,7 +83,7 @@ public static class DemoData
             db.ReplaceHour(ts, net, down, up, apps);
         }
 
-        // Same total and used figures as the C: entry in Letters, but written here in decimal GB.
+        // Same total and free figures as the C: entry in Letters, but written here in decimal GB.
         db.RecordStorage(500 * GB, 142 * GB, 0);
     }
 
@@ -215,7 +215,7 @@ public static class DemoData
     /// Letters is used only from this method body. Static field order therefore doesn't matter
     /// here, but an initializer above that read Letters would get null.
     /// </summary>
-    public static List<VolumeInfo> Volumes() => Letters.Select(x => new VolumeInfo(x.Letter, x.Total, x.Used)
+    public static List<VolumeInfo> Volumes() => Letters.Select(x => new VolumeInfo(x.Letter, x.Total, x.Free)
     {
         Label = x.Label, IsSystem = x.System, Removable = x.Removable,
     }).ToList();
@@ -223,7 +223,7 @@ public static class DemoData
     /// <summary>
     /// C: is in binary units (1024^3). All other volumes are decimal.
     /// </summary>
-    private static readonly (string Letter, string Label, long Total, long Used, bool System, bool Removable)[] Letters =
+    private static readonly (string Letter, string Label, long Total, long Free, bool System, bool Removable)[] Letters =
     {
         ("C:", "Windows", 500L * 1024 * 1024 * 1024, 142L * 1024 * 1024 * 1024, true, false),
         ("D:", "Games", 450L * 1_000_000_000, 120L * 1_000_000_000, false, false),

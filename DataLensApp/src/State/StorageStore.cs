@@ -210,12 +210,12 @@ public sealed class StorageStore
                     // The category list must contain the Ids "caches" and "appdata". First throws
                     // otherwise, and that exception is not an OperationCanceledException.
                     var caches = cats.First(c => c.Id == "caches");
-                    var ll = cats.First(c => c.Id == "appdata");
-                    var micro = caches.Paths.Where(p => p.StartsWith(local, StringComparison.OrdinalIgnoreCase) && Directory.Exists(p)).Distinct();
-                    var microBytes = micro.Sum(p => Scanner.FolderSize(p, ct));
+                    var appData = cats.First(c => c.Id == "appdata");
+                    var localCaches = caches.Paths.Where(p => p.StartsWith(local, StringComparison.OrdinalIgnoreCase) && Directory.Exists(p)).Distinct();
+                    var localCacheBytes = localCaches.Sum(p => Scanner.FolderSize(p, ct));
                     // For example, app data of 12 GB with 3 GB of caches under LocalAppData
                     // becomes 9 GB. The result is clamped at 0.
-                    ll.Bytes = Math.Max(0, ll.Bytes - microBytes);
+                    appData.Bytes = Math.Max(0, appData.Bytes - localCacheBytes);
 
                     var recycle = RecycleBin.Query();
                     RecycleBytes = recycle.Bytes; RecycleItems = recycle.Items;
